@@ -1,0 +1,18 @@
+using System;
+
+namespace ChipViewer.Core.Models;
+
+/// <summary>
+/// 图表数据点（VOLT/CURR单点数据）
+/// </summary>
+public class ChartDataPoint
+{
+    /// <summary>
+    /// Only hour and minute reach TimeString, so points within one minute share a label.
+    /// </summary>
+    public DateTime Time { get; set; }
+    public double Value { get; set; }
+
+    // 可选：添加辅助属性
+    public string TimeString => Time.ToString("HH:mm");
+}
