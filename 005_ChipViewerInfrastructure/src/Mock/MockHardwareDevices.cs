@@ -24,14 +24,14 @@ namespace ChipViewer.Infrastructure.Mock
             DeviceName = deviceName;
             Type = type;
             ConnectionInfo = connectionInfo;
-            Status = DeviceStatus.Disconnected;
+            Status = DeviceStatus.Offline;
         }
 
         public bool Connect()
         {
             System.Threading.Thread.Sleep(100);
             _isConnected = true;
-            Status = DeviceStatus.Connected;
+            Status = DeviceStatus.Online;
             _lastPingTime = DateTime.Now;
             Console.WriteLine($"[Mock] {DeviceName} ({ConnectionInfo}) 已连接");
             return true;
@@ -40,7 +40,7 @@ namespace ChipViewer.Infrastructure.Mock
         public bool Disconnect()
         {
             _isConnected = false;
-            Status = DeviceStatus.Disconnected;
+            Status = DeviceStatus.Offline;
             Console.WriteLine($"[Mock] {DeviceName} ({ConnectionInfo}) 已断开");
             return true;
         }
@@ -49,7 +49,7 @@ namespace ChipViewer.Infrastructure.Mock
         {
             if (!_isConnected)
             {
-                Status = DeviceStatus.Disconnected;
+                Status = DeviceStatus.Offline;
                 return false;
             }
 
@@ -61,7 +61,7 @@ namespace ChipViewer.Infrastructure.Mock
             if (isTimeout)
             {
                 _lastPingTime = DateTime.Now;
-                if (Status == DeviceStatus.ConnectionLost) Status = DeviceStatus.Connected;
+                if (Status == DeviceStatus.Error) Status = DeviceStatus.Online;
                 return true;
             }
             else

@@ -194,10 +194,10 @@ namespace ChipViewer.Infrastructure.Services
             IHardwareDevice hardwareDevice;
             switch (device.DeviceType)
             {
-                case DeviceType.DC:
+                case DeviceType.DcPower:
                     hardwareDevice = new MockDcDevice($"DC_{device.ConnectionInfo}", device.VendorInfo, device.ConnectionInfo);
                     break;
-                case DeviceType.SMU:
+                case DeviceType.Smu:
                     hardwareDevice = new MockSmuDevice($"SMU_{device.ConnectionInfo}", device.VendorInfo, device.ConnectionInfo);
                     break;
                 case DeviceType.Camera:
@@ -327,8 +327,8 @@ namespace ChipViewer.Infrastructure.Services
 
         public bool AreAllRequiredDevicesOnline()
         {
-            return AreAllDevicesOnline(DeviceType.DC) &&
-                   AreAllDevicesOnline(DeviceType.SMU) &&
+            return AreAllDevicesOnline(DeviceType.DcPower) &&
+                   AreAllDevicesOnline(DeviceType.Smu) &&
                    AreAllDevicesOnline(DeviceType.Camera);
         }
     }

@@ -121,7 +121,7 @@ public partial class App : Application
             System.Console.WriteLine($"[App] 可用 COM 端口: {string.Join(", ", ports)}");
             System.Console.WriteLine($"[App] DC 电源使用端口: {portName}");
             var dc = new ChipViewer.Infrastructure.Modbus.ModbusDcService();
-            dc.Configure(portName, slaveId: 1, baudRate: 9600);
+            dc.Configure(portName, slaveAddress: 1, baudRate: 9600);
             return dc;
         });
         services.AddSingleton<ISmuService, MockSmuService>();

@@ -40,7 +40,7 @@ namespace ChipViewer.UI.Services
         private ChipViewer.Core.Models.CameraState _state;
         private ImageProcessingPipeline _pipeline;
 
-        public DeviceType DeviceType => DeviceType.Cred;
+        public DeviceType DeviceType => DeviceType.Camera;
         public string DeviceName => _cameraName ?? "C-RED 2";
         /// <summary>
         /// Both are needed: the context can be non-zero while a connect is still partway through.

@@ -60,7 +60,7 @@ namespace ChipViewer.UI.Services
             InitializeRawImageData();
         }
 
-        public DeviceType DeviceType => DeviceType.Ircam;
+        public DeviceType DeviceType => DeviceType.Camera;
         public string DeviceName => "C-RED 2 虚拟红外相机";
         public bool IsConnected => _isConnected;
 

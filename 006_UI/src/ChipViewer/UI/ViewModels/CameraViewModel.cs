@@ -13,6 +13,10 @@ public partial class CameraViewModel : ObservableObject
 {
     #region 动态相机服务 (核心：能够切换当前活动相机)
     /// <summary>
+    /// Active camera service — switched when user selects a camera from the list.
+    /// </summary>
+    private ICameraServiceEx? _activeCameraService;
+    /// <summary>
     /// 当前活动的相机服务 - 可动态切换
     /// </summary>
     public ICameraServiceEx ActiveCameraService 

@@ -100,17 +100,17 @@ public partial class DeviceManagerViewModel : ObservableObject
             }
             catch { }
 
-            if (device.Status == DeviceStatus.Connected)
+            if (device.Status == DeviceStatus.Online)
             {
                 // 断开连接
                 Console.WriteLine($"[DeviceManagerViewModel] 断开设备: {device.DeviceName}");
                 // 如果是 DC 设备，断开 DC 服务
-                if (device.DeviceType == DeviceType.Dc && _dcService != null)
+                if (device.DeviceType == DeviceType.DcPower && _dcService != null)
                 {
                     await _dcService.DisconnectAsync();
                 }
 
-                device.Status = DeviceStatus.Disconnected;
+                device.Status = DeviceStatus.Offline;
                 device.IsHeartbeatActive = false;
 
                 // 同步 DcViewModel 状态
@@ -129,7 +129,7 @@ public partial class DeviceManagerViewModel : ObservableObject
                 // Only a DC device backed by ModbusDcService opens a real serial port. Every other
                 // device type, or a DC device without that service, just has its status flipped to
                 // Connected with no I/O.
-                if (device.DeviceType == DeviceType.Dc && _dcService is ModbusDcService modbusDc)
+                if (device.DeviceType == DeviceType.DcPower && _dcService is ModbusDcService modbusDc)
                 {
                     // 如果当前已连接，先断开
                     if (modbusDc.IsConnected)
@@ -150,7 +150,7 @@ public partial class DeviceManagerViewModel : ObservableObject
                         // unconnected, so IsConnected is checked rather than assuming success.
                         if (modbusDc.IsConnected)
                         {
-                            device.Status = DeviceStatus.Connected;
+                            device.Status = DeviceStatus.Online;
                             device.IsHeartbeatActive = true;
 
                             // 同步 DcViewModel 状态
@@ -192,7 +192,7 @@ public partial class DeviceManagerViewModel : ObservableObject
                 }
                 else
                 {
-                    device.Status = DeviceStatus.Connected;
+                    device.Status = DeviceStatus.Online;
                     device.IsHeartbeatActive = true;
                 }
             }
@@ -235,7 +235,7 @@ public partial class DeviceManagerViewModel : ObservableObject
                             var device = new DeviceInfo
                             {
                                 DeviceName = name,
-                                DeviceType = DeviceType.DeviceCamera,
+                                DeviceType = DeviceType.Camera,
                                 ConnectionInfo = "FliSdk/C-RED",
                                 Protocol = "FliSdk/C-RED",
                                 VendorInfo = "FirstLightImaging",
@@ -306,7 +306,7 @@ public partial class DeviceManagerViewModel : ObservableObject
                 var device = new DeviceInfo
                 {
                     DeviceName = port.DeviceName,
-                    DeviceType = DeviceType.Dc,
+                    DeviceType = DeviceType.DcPower,
                     ConnectionInfo = $"COM:{port.PortName}",
                     Protocol = "Modbus-RTU",
                     VendorInfo = port.DetectedType, // 显示检测到的设备类型
@@ -348,7 +348,7 @@ public partial class DeviceManagerViewModel : ObservableObject
                     var device = new DeviceInfo
                     {
                         DeviceName = port.DeviceName,
-                        DeviceType = DeviceType.Dc,
+                        DeviceType = DeviceType.DcPower,
                         ConnectionInfo = $"COM:{port.PortName}",
                         Protocol = "Modbus-RTU",
                         VendorInfo = port.VendorId,
@@ -412,7 +412,7 @@ public partial class DeviceManagerViewModel : ObservableObject
                     var device = new DeviceInfo
                     {
                         DeviceName = $"IP相机 ({iface.Name})",
-                        DeviceType = DeviceType.DeviceCamera,
+                        DeviceType = DeviceType.Camera,
                         ConnectionInfo = $"IP:{ip}/网络:{iface.Name}",
                         Protocol = "HTTP/RTSP",
                         VendorInfo = "待配置",
@@ -470,7 +470,7 @@ public partial class DeviceManagerViewModel : ObservableObject
                 var virtualCred = new DeviceInfo
                 {
                     DeviceName = "C-RED 2 虚拟红外相机",
-                    DeviceType = DeviceType.DeviceCamera,
+                    DeviceType = DeviceType.Camera,
                     ConnectionInfo = "Virtual/C-RED",
                     Protocol = "Virtual/C-RED",
                     VendorInfo = "FirstLightImaging (Virtual)",
@@ -514,7 +514,7 @@ public partial class DeviceManagerViewModel : ObservableObject
             // a COM prefix.
             bool isModbus = device.Protocol == "Modbus-RTU" ||
                             device.ConnectionInfo.StartsWith("COM:") ||
-                            (device.DeviceType == DeviceType.Dc && !isCred && !isVirtualCred && !isUsbCamera);
+                            (device.DeviceType == DeviceType.DcPower && !isCred && !isVirtualCred && !isUsbCamera);
             // An "IP:" connection string counts as a network camera only when it was not already
             // classified as Modbus.
             bool isNetworkCamera = device.Protocol == "HTTP/RTSP" || (device.ConnectionInfo.StartsWith("IP:") && !isModbus);
@@ -541,8 +541,8 @@ public partial class DeviceManagerViewModel : ObservableObject
                     {
                         DeviceId = managedDeviceId,
                         DeviceName = device.DeviceName,
-                        DeviceType = DeviceType.DeviceCamera,
-                        Status = DeviceStatus.Connected,
+                        DeviceType = DeviceType.Camera,
+                        Status = DeviceStatus.Online,
                         ConnectionInfo = device.ConnectionInfo,
                         LastHeartbeatTime = DateTime.Now.ToString("HH:mm:ss"),
                         IsHeartbeatActive = true
@@ -578,8 +578,8 @@ public partial class DeviceManagerViewModel : ObservableObject
                     {
                         DeviceId = managedDeviceId,
                         DeviceName = device.DeviceName,
-                        DeviceType = DeviceType.DeviceCamera,
-                        Status = DeviceStatus.Connected,
+                        DeviceType = DeviceType.Camera,
+                        Status = DeviceStatus.Online,
                         ConnectionInfo = device.ConnectionInfo,
                         LastHeartbeatTime = DateTime.Now.ToString("HH:mm:ss"),
                         IsHeartbeatActive = true
@@ -647,8 +647,8 @@ public partial class DeviceManagerViewModel : ObservableObject
                         {
                             DeviceId = managedDeviceId,
                             DeviceName = device.DeviceName,
-                            DeviceType = DeviceType.DeviceCamera,
-                            Status = DeviceStatus.Disconnected,
+                            DeviceType = DeviceType.Camera,
+                            Status = DeviceStatus.Offline,
                             ConnectionInfo = device.ConnectionInfo,
                             LastHeartbeatTime = DateTime.Now.ToString("HH:mm:ss"),
                             IsHeartbeatActive = false
@@ -709,8 +709,8 @@ public partial class DeviceManagerViewModel : ObservableObject
                     {
                         DeviceId = managedDeviceId,
                         DeviceName = device.DeviceName,
-                        DeviceType = DeviceType.Dc,
-                        Status = DeviceStatus.Disconnected,
+                        DeviceType = DeviceType.DcPower,
+                        Status = DeviceStatus.Offline,
                         ConnectionInfo = device.ConnectionInfo,
                         LastHeartbeatTime = DateTime.Now.ToString("HH:mm:ss"),
                         IsHeartbeatActive = false,
@@ -738,8 +738,8 @@ public partial class DeviceManagerViewModel : ObservableObject
                     {
                         DeviceId = managedDeviceId,
                         DeviceName = device.DeviceName,
-                        DeviceType = DeviceType.DeviceCamera,
-                        Status = DeviceStatus.Disconnected,
+                        DeviceType = DeviceType.Camera,
+                        Status = DeviceStatus.Offline,
                         ConnectionInfo = device.ConnectionInfo,
                         LastHeartbeatTime = DateTime.Now.ToString("HH:mm:ss"),
                         IsHeartbeatActive = false
@@ -779,7 +779,7 @@ public partial class DeviceManagerViewModel : ObservableObject
         {
             // The camera is removed from the camera view first, by the same DeviceId it was
             // registered under, and then from the manager.
-            if (_cameraViewModel != null && device.DeviceType == DeviceType.DeviceCamera)
+            if (_cameraViewModel != null && device.DeviceType == DeviceType.Camera)
                 _cameraViewModel.RemoveCamera(device.DeviceId);
             await _deviceManager.RemoveDeviceAsync(device.DeviceId);
         }
@@ -839,7 +839,7 @@ public partial class DeviceManagerViewModel : ObservableObject
         // during those awaits.
         foreach (var device in _deviceManager.ManagedDevices.ToList())
         {
-            if (device.Status != DeviceStatus.Connected)
+            if (device.Status != DeviceStatus.Online)
             {
                 Console.WriteLine($"[DeviceManagerViewModel] 连接设备: {device.DeviceName}");
                 // For devices without a Modbus backend, toggling only marks them Connected, so
@@ -860,7 +860,7 @@ public partial class DeviceManagerViewModel : ObservableObject
         // are.
         foreach (var device in _deviceManager.ManagedDevices.ToList())
         {
-            if (device.Status == DeviceStatus.Connected)
+            if (device.Status == DeviceStatus.Online)
             {
                 Console.WriteLine($"[DeviceManagerViewModel] 断开设备: {device.DeviceName}");
                 await ToggleDeviceConnection(device);
@@ -926,8 +926,8 @@ public partial class DeviceManagerViewModel : ObservableObject
                 {
                     DeviceId = managedDeviceId,
                     DeviceName = port.DeviceName,
-                    DeviceType = DeviceType.Dc,
-                    Status = connected ? DeviceStatus.Connected : DeviceStatus.Disconnected,
+                    DeviceType = DeviceType.DcPower,
+                    Status = connected ? DeviceStatus.Online : DeviceStatus.Offline,
                     ConnectionInfo = $"COM:{port.PortName}",
                     LastHeartbeatTime = DateTime.Now.ToString("HH:mm:ss"),
                     IsHeartbeatActive = connected,

@@ -157,7 +157,7 @@ public partial class MainViewModel : ObservableObject
 
             // ========== DC 电源设备 ==========
             var dcRecords = config.Devices.Where(r =>
-                r.DeviceType == DeviceType.DCPower && !string.IsNullOrEmpty(r.PortName)).ToList();
+                r.DeviceType == DeviceType.DcPower && !string.IsNullOrEmpty(r.PortName)).ToList();
 
             foreach (var record in dcRecords)
             {
@@ -171,7 +171,7 @@ public partial class MainViewModel : ObservableObject
                     {
                         DeviceId = record.DeviceId,
                         DeviceName = record.DeviceName,
-                        DeviceType = DeviceType.DCPower,
+                        DeviceType = DeviceType.DcPower,
                         Status = DeviceStatus.Offline,
                         ConnectionInfo = $"COM:{record.PortName}",
                         PortName = record.PortName,
