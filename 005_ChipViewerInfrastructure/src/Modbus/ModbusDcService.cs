@@ -197,6 +197,7 @@ namespace ChipViewer.Infrastructure.Modbus
                 _serialPort?.Dispose();
                 _serialPort = null;
                 Console.WriteLine($"[ModbusDC] 连接失败: {ex.Message}");
+                throw;
             }
         }
 
