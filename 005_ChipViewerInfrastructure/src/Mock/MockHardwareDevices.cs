@@ -54,14 +54,12 @@ namespace ChipViewer.Infrastructure.Mock
             }
 
             var rnd = new Random();
-            // isTimeout is true 99% of the time, and true is the successful-ping branch. A
-            // successful ping brings ConnectionLost back to Connected. A failed ping changes no
-            // status.
+            // isTimeout is true 99% of the time, and true is the successful-ping branch. Ping
+            // changes no status here; the caller (HeartbeatMonitor) records the result.
             bool isTimeout = rnd.Next(100) < 99;
             if (isTimeout)
             {
                 _lastPingTime = DateTime.Now;
-                if (Status == DeviceStatus.Error) Status = DeviceStatus.Online;
                 return true;
             }
             else

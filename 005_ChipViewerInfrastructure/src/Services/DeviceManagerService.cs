@@ -255,7 +255,7 @@ namespace ChipViewer.Infrastructure.Services
                 // heartbeat entry or managed row is left behind, and the exception is passed on to
                 // the caller.
                 await cameraService.ConnectAsync(cameraIndex, cameraName, ct);
-                var wrapper = new CameraHardwareDevice(cameraService, cameraIndex, cameraName);
+                var wrapper = new CameraHardwareDevice(cameraService, cameraIndex, cameraName) { Status = DeviceStatus.Online };
 
                 _heartbeatMonitor.RegisterDevice(wrapper);
                 // This key must equal wrapper.DeviceId, which is CAM_INDEX_ followed by the index.
@@ -313,6 +313,8 @@ namespace ChipViewer.Infrastructure.Services
             if (_deviceInstances.TryGetValue(deviceId, out var device))
             {
                 var pingResult = device.Ping();
+                device.Status = pingResult ? DeviceStatus.Online : DeviceStatus.Offline;
+                OnHeartbeatStatusChanged(deviceId, device.Status);
                 Console.WriteLine($"[DeviceManager] 刷新设备 {deviceId}: {(pingResult ? "在线" : "离线")}");
             }
         }
@@ -579,9 +581,8 @@ namespace ChipViewer.Infrastructure.Services
                         if (isOnline)
                         {
                             // A successful ping only raises an event when it brings a device back
-                            // from Error. A device that goes Offline and then answers again is
-                            // left Offline here, and no event is raised for it.
-                            if (device.Status == DeviceStatus.Error)
+                            // from Offline or Error.
+                            if (device.Status != DeviceStatus.Online)
                             {
                                 device.Status = DeviceStatus.Online;
                                 OnDeviceStatusChanged?.Invoke(device.DeviceId, DeviceStatus.Online);
