@@ -7,7 +7,8 @@ using ChipViewer.Core.Services;
 namespace ChipViewer.Infrastructure.Mock
 {
     /// <summary>
-    /// In-memory camera. It only records settings on State and never raises OnStateChanged.
+    /// In-memory camera. It records settings on State and raises OnStateChanged when it connects,
+    /// disconnects, or starts or stops live capture.
     /// </summary>
     public class MockCameraService : ICameraService
     {
@@ -21,6 +22,7 @@ namespace ChipViewer.Infrastructure.Mock
             _isConnected = true;
             State.IsConnected = true;
             Console.WriteLine("[Mock] 相机已连接 (C-RED 2 InGaAs)");
+            OnStateChanged?.Invoke();
             return Task.CompletedTask;
         }
 
@@ -30,6 +32,7 @@ namespace ChipViewer.Infrastructure.Mock
             State.IsConnected = false;
             State.IsLive = false;
             Console.WriteLine("[Mock] 相机已断开");
+            OnStateChanged?.Invoke();
             return Task.CompletedTask;
         }
 
@@ -40,6 +43,7 @@ namespace ChipViewer.Infrastructure.Mock
             if (!_isConnected) throw new InvalidOperationException("相机未连接");
             State.IsLive = true;
             Console.WriteLine("[Mock] 相机实时采集已启动");
+            OnStateChanged?.Invoke();
             return Task.CompletedTask;
         }
 
@@ -47,6 +51,7 @@ namespace ChipViewer.Infrastructure.Mock
         {
             State.IsLive = false;
             Console.WriteLine("[Mock] 相机实时采集已停止");
+            OnStateChanged?.Invoke();
             return Task.CompletedTask;
         }
 
