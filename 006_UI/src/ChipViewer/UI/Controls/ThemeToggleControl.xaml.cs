@@ -13,8 +13,7 @@ namespace ChipViewer.UI.Controls
 
         private void OnToggleTheme_Click(object sender, System.Windows.RoutedEventArgs e)
         {
-            // Only the service changes. The icon text here is set once in XAML and does not follow
-            // the theme.
+            // Only the service changes. The icon is bound to ThemeService.ThemeIcon and follows it.
             ThemeService.Instance.Toggle();
         }
 

@@ -34,6 +34,8 @@ namespace ChipViewer.UI.Locale
                     // brushes already applied.
                     ApplyTheme();
                     OnPropertyChanged(nameof(IsDarkMode));
+                    // ThemeIcon depends on IsDarkMode, so it is notified as well.
+                    OnPropertyChanged(nameof(ThemeIcon));
                     SaveSetting();
                 }
             }
