@@ -31,6 +31,7 @@ namespace ChipViewer.Core.Models
         /// 设备状态（在线/脱机/异常）
         /// </summary>
         [ObservableProperty]
+        [NotifyPropertyChangedFor(nameof(StatusColor), nameof(StatusText), nameof(ConnectionButtonText), nameof(ConnectionButtonColor))]
         private DeviceStatus _status = DeviceStatus.Offline;
 
         /// <summary>
