@@ -179,7 +179,7 @@ public partial class App : Application
         {
             var camera = sp.GetRequiredService<CameraViewModel>();
             var persistence = sp.GetRequiredService<ChipViewer.Infrastructure.Services.DevicePersistenceService>();
-            // Optional lookup. The constructor also accepts null here, as MainWindow passes null.
+            // Optional lookup. The constructor also accepts null here.
             var cred = sp.GetService<ChipViewer.UI.Services.CredCameraService>();
             return new DeviceManagerViewModel(
                 sp.GetRequiredService<IDeviceManagerService>(),

@@ -241,20 +241,23 @@ public partial class MainWindow : Window
             MessageBoxImage.Information);
     }
 
+    /// <summary>
+    /// MoveTo takes an (x, y) tuple, which XAML cannot build, so the stage panel's two boxes are
+    /// read here.
+    /// </summary>
+    private async void OnMoveClick(object sender, RoutedEventArgs e)
+    {
+        if (double.TryParse(MoveXBox.Text, out var x) && double.TryParse(MoveYBox.Text, out var y))
+            await ViewModel.Mechanical.MoveToCommand.ExecuteAsync((x, y));
+    }
+
     private void OnDeviceManagementClick(object sender, RoutedEventArgs e)
     {
         // 从 App 获取服务
         var app = (App)System.Windows.Application.Current;
-        var camera = ViewModel.Camera;
 
-        // 创建设备管理窗口，传入相机
-        var deviceManagerVm = new ViewModels.DeviceManagerViewModel(
-            app.Services.GetRequiredService<Core.Services.IDeviceManagerService>(),
-            camera,
-            app.Services.GetRequiredService<Infrastructure.Services.DevicePersistenceService>(),
-            null,
-            app.Services.GetRequiredService<Core.Services.IDcService>()
-        );
+        // 创建设备管理窗口（容器注册的 ViewModel 带相机与 C-RED 服务）
+        var deviceManagerVm = app.Services.GetRequiredService<ViewModels.DeviceManagerViewModel>();
 
         var deviceManagerWindow = new DeviceManagerWindow(deviceManagerVm);
         // Owner keeps this window above the main window and minimizes and closes it with it. Show
