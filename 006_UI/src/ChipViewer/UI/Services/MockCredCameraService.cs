@@ -151,8 +151,10 @@ namespace ChipViewer.UI.Services
             OnPropertyChanged(nameof(State));
             OnStateChanged?.Invoke();
             
-            // Each start creates a new token source and a new loop. StopLiveAsync cancels the
-            // current source, and a running loop exits at its next check of the token.
+            // Each start cancels the previous loop before creating a new token source and loop, so
+            // StopLiveAsync, which cancels the current source, stops the only running loop; a
+            // loop exits at its next check of the token.
+            _grabLoopCts?.Cancel();
             _grabLoopCts = new CancellationTokenSource();
             _ = Task.Run(() => GrabLoop(_grabLoopCts.Token));
             
