@@ -60,9 +60,10 @@ public class CameraTests
 
         await vm.StopLive();
         Assert.False(cam.State.IsLive);
+        await Task.Delay(300); // let a frame already in hand finish
         int frames = Frames(cam);
-        await Task.Delay(800);
-        Assert.InRange(Frames(cam), frames, frames + 1); // at most the frame already in hand
+        await Task.Delay(500);
+        Assert.Equal(frames, Frames(cam));
     }
 
     [Fact]
