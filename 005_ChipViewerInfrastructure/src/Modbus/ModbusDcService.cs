@@ -25,6 +25,12 @@ namespace ChipViewer.Infrastructure.Modbus
         private int _slaveAddress = 1;
         private int _baudRate = 9600;
 
+        /// <summary>
+        /// Serialises every request and its reply, so the chart poll and a panel command never
+        /// interleave on the port and one request's DiscardInBuffer never drops another's reply.
+        /// </summary>
+        private readonly SemaphoreSlim _commandLock = new(1, 1);
+
         // ---- 寄存器映射 ----
         private const int REG_REMOTE_MODE = 0x0000;
         /// <summary>
@@ -293,8 +299,8 @@ namespace ChipViewer.Infrastructure.Modbus
         public Task StopChannelAsync(string channelName, CancellationToken ct = default) => TogglePowerAsync(false, ct);
 
         /// <summary>
-        /// Refreshes the actual values and mode from the device. On any read failure, zeros are
-        /// written to the channel rather than the previous values.
+        /// Refreshes the actual values and mode from the device. A failed read reaches the caller
+        /// and leaves the channel's values as they were.
         /// </summary>
         public async Task ExecuteCommandAsync(CancellationToken ct = default)
         {
@@ -339,6 +345,7 @@ namespace ChipViewer.Infrastructure.Modbus
             catch (Exception ex)
             {
                 Console.WriteLine($"[ModbusDC] 读取失败: {ex.Message}");
+                throw;
             }
             _channel1.ActualVoltage = v;
             _channel1.ActualCurrent = a;
@@ -361,113 +368,123 @@ namespace ChipViewer.Infrastructure.Modbus
         {
             if (_serialPort == null) throw new InvalidOperationException("串口未打开");
 
-            var request = new byte[8];
-            request[0] = (byte)_slaveAddress;
-            request[1] = (byte)functionCode;
-            request[2] = (byte)((address >> 8) & 0xFF);
-            request[3] = (byte)(address & 0xFF);
-            request[4] = (byte)((count >> 8) & 0xFF);
-            request[5] = (byte)(count & 0xFF);
-            // The CRC is appended low byte first, as Modbus RTU requires.
-            Array.Copy(Crc16(request, 6), 0, request, 6, 2);
-
-            // Stale bytes are discarded so that a late reply to an earlier request is not taken as
-            // this one's response.
-            _serialPort.DiscardInBuffer();
-            _serialPort.Write(request, 0, 8);
-            Console.WriteLine($"[ModbusDC] 发送读请求: 站址={_slaveAddress}, 功能码=0x{functionCode:X2}, 地址=0x{address:X4}, 数量={count}");
-
-            var response = new byte[1024];
-            int total = 0;
-            var sw = System.Diagnostics.Stopwatch.StartNew();
-            
-            // 循环读取直到收集完整响应或超时
-            while (sw.ElapsedMilliseconds < 2000)
+            await _commandLock.WaitAsync(ct);
+            try
             {
-                if (_serialPort.BytesToRead > 0)
+                var request = new byte[8];
+                request[0] = (byte)_slaveAddress;
+                request[1] = (byte)functionCode;
+                request[2] = (byte)((address >> 8) & 0xFF);
+                request[3] = (byte)(address & 0xFF);
+                request[4] = (byte)((count >> 8) & 0xFF);
+                request[5] = (byte)(count & 0xFF);
+                // The CRC is appended low byte first, as Modbus RTU requires.
+                Array.Copy(Crc16(request, 6), 0, request, 6, 2);
+
+                // Stale bytes are discarded so that a late reply to an earlier request is not taken as
+                // this one's response.
+                _serialPort.DiscardInBuffer();
+                _serialPort.Write(request, 0, 8);
+                Console.WriteLine($"[ModbusDC] 发送读请求: 站址={_slaveAddress}, 功能码=0x{functionCode:X2}, 地址=0x{address:X4}, 数量={count}");
+
+                var response = new byte[1024];
+                int total = 0;
+                var sw = System.Diagnostics.Stopwatch.StartNew();
+            
+                // 循环读取直到收集完整响应或超时
+                while (sw.ElapsedMilliseconds < 2000)
                 {
-                    int read = _serialPort.Read(response, total, _serialPort.BytesToRead);
-                    total += read;
-                    // At least 5 bytes are needed before the byte count at index 2 can be trusted.
-                    // An exception reply is also exactly 5 bytes.
-                    if (total >= 5)
+                    if (_serialPort.BytesToRead > 0)
                     {
-                        // For example, a one-register read returns a byte count of 2, so the full
-                        // frame is 7 bytes.
-                        int expectedLen = response[2] + 5; // 地址(1)+功能码(1)+字节数(1)+数据(N)+CRC(2)
-                        if (total >= expectedLen)
+                        int read = _serialPort.Read(response, total, _serialPort.BytesToRead);
+                        total += read;
+                        // At least 5 bytes are needed before the byte count at index 2 can be trusted.
+                        // An exception reply is also exactly 5 bytes.
+                        if (total >= 5)
                         {
-                            break; // 完整接收
-                        }
-                        else if (total >= 3)
-                        {
-                            Console.WriteLine($"[ModbusDC] 已接收 {total}/{expectedLen} 字节: {BitConverter.ToString(response[..total])}");
+                            // For example, a one-register read returns a byte count of 2, so the full
+                            // frame is 7 bytes.
+                            int expectedLen = response[2] + 5; // 地址(1)+功能码(1)+字节数(1)+数据(N)+CRC(2)
+                            if (total >= expectedLen)
+                            {
+                                break; // 完整接收
+                            }
+                            else if (total >= 3)
+                            {
+                                Console.WriteLine($"[ModbusDC] 已接收 {total}/{expectedLen} 字节: {BitConverter.ToString(response[..total])}");
+                            }
                         }
                     }
+                    // Cancellation surfaces here as an exception from Task.Delay.
+                    await Task.Delay(10, ct);
                 }
-                // Cancellation surfaces here as an exception from Task.Delay.
-                await Task.Delay(10, ct);
+
+                if (total > 0 && total < 5)
+                {
+                    Console.WriteLine($"[ModbusDC] 不完整响应: {total} 字节, {BitConverter.ToString(response[..total])}");
+                }
+
+                if (total < 5) throw new TimeoutException($"Modbus 响应超时 (等待{sw.ElapsedMilliseconds}ms, 收到{total}字节)");
+
+                var respBytes = response[..total];
+                if (respBytes[0] != _slaveAddress) throw new Exception($"错误的从站地址: {respBytes[0]}, 期望 {_slaveAddress}");
+                int expectedError = functionCode | 0x80;
+                // An exception reply has bit 0x80 set on the function code, and index 2 holds the
+                // exception code.
+                if (respBytes[1] == (byte)expectedError) throw new Exception($"Modbus 异常: 功能码0x{functionCode:X2}失败, 异常码 {respBytes[2]}");
+                // The CRC is computed over everything except the trailing two bytes and compared low
+                // byte first.
+                var crcCheck = Crc16(respBytes, total - 2);
+                if (crcCheck[0] != respBytes[total - 2] || crcCheck[1] != respBytes[total - 1])
+                    throw new Exception("CRC 校验失败");
+
+                int byteCount = respBytes[2];
+                var data = new byte[byteCount];
+                Array.Copy(respBytes, 3, data, 0, byteCount);
+                return data;
             }
-
-            if (total > 0 && total < 5)
-            {
-                Console.WriteLine($"[ModbusDC] 不完整响应: {total} 字节, {BitConverter.ToString(response[..total])}");
-            }
-
-            if (total < 5) throw new TimeoutException($"Modbus 响应超时 (等待{sw.ElapsedMilliseconds}ms, 收到{total}字节)");
-
-            var respBytes = response[..total];
-            if (respBytes[0] != _slaveAddress) throw new Exception($"错误的从站地址: {respBytes[0]}, 期望 {_slaveAddress}");
-            int expectedError = functionCode | 0x80;
-            // An exception reply has bit 0x80 set on the function code, and index 2 holds the
-            // exception code.
-            if (respBytes[1] == (byte)expectedError) throw new Exception($"Modbus 异常: 功能码0x{functionCode:X2}失败, 异常码 {respBytes[2]}");
-            // The CRC is computed over everything except the trailing two bytes and compared low
-            // byte first.
-            var crcCheck = Crc16(respBytes, total - 2);
-            if (crcCheck[0] != respBytes[total - 2] || crcCheck[1] != respBytes[total - 1])
-                throw new Exception("CRC 校验失败");
-
-            int byteCount = respBytes[2];
-            var data = new byte[byteCount];
-            Array.Copy(respBytes, 3, data, 0, byteCount);
-            return data;
+            finally { _commandLock.Release(); }
         }
 
         private async Task WriteRegisterAsync(int address, ushort value, CancellationToken ct = default)
         {
             if (_serialPort == null) throw new InvalidOperationException("串口未打开");
 
-            var request = new byte[8];
-            request[0] = (byte)_slaveAddress;
-            request[1] = 0x06;
-            request[2] = (byte)((address >> 8) & 0xFF);
-            request[3] = (byte)(address & 0xFF);
-            request[4] = (byte)((value >> 8) & 0xFF);
-            request[5] = (byte)(value & 0xFF);
-            Array.Copy(Crc16(request, 6), 0, request, 6, 2);
-
-            _serialPort.DiscardInBuffer();
-            _serialPort.Write(request, 0, 8);
-
-            var response = new byte[1024];
-            int total = 0;
-            var sw = System.Diagnostics.Stopwatch.StartNew();
-            // 写响应通常固定 8 字节, 收到后直接退出, 缩短等待时间
-            while (sw.ElapsedMilliseconds < 500)
+            await _commandLock.WaitAsync(ct);
+            try
             {
-                if (_serialPort.BytesToRead > 0)
+                var request = new byte[8];
+                request[0] = (byte)_slaveAddress;
+                request[1] = 0x06;
+                request[2] = (byte)((address >> 8) & 0xFF);
+                request[3] = (byte)(address & 0xFF);
+                request[4] = (byte)((value >> 8) & 0xFF);
+                request[5] = (byte)(value & 0xFF);
+                Array.Copy(Crc16(request, 6), 0, request, 6, 2);
+
+                _serialPort.DiscardInBuffer();
+                _serialPort.Write(request, 0, 8);
+
+                var response = new byte[1024];
+                int total = 0;
+                var sw = System.Diagnostics.Stopwatch.StartNew();
+                // 写响应通常固定 8 字节, 收到后直接退出, 缩短等待时间
+                while (sw.ElapsedMilliseconds < 500)
                 {
-                    int read = _serialPort.Read(response, total, _serialPort.BytesToRead);
-                    total += read;
-                    if (total >= 8) break; // 完整响应, 立即退出
+                    if (_serialPort.BytesToRead > 0)
+                    {
+                        int read = _serialPort.Read(response, total, _serialPort.BytesToRead);
+                        total += read;
+                        if (total >= 8) break; // 完整响应, 立即退出
+                    }
+                    await Task.Delay(10, ct);
                 }
-                await Task.Delay(10, ct);
+                if (total < 8) throw new TimeoutException("Modbus 写寄存器超时");
+                var respBytes = response[..total];
+                // 0x86 is the exception form of function 06.
+                if (respBytes[1] == 0x86) throw new Exception($"Modbus 写异常: 异常码 {respBytes[2]}");
             }
-            if (total < 8) throw new TimeoutException("Modbus 写寄存器超时");
-            var respBytes = response[..total];
-            // 0x86 is the exception form of function 06.
-            if (respBytes[1] == 0x86) throw new Exception($"Modbus 写异常: 异常码 {respBytes[2]}");
+            finally { _commandLock.Release(); }
         }
 
         /// <summary>
@@ -478,52 +495,57 @@ namespace ChipViewer.Infrastructure.Modbus
         {
             if (_serialPort == null) throw new InvalidOperationException("串口未打开");
 
-            var request = new byte[13];
-            request[0] = (byte)_slaveAddress;
-            request[1] = 0x10;
-            request[2] = (byte)((address >> 8) & 0xFF);
-            request[3] = (byte)(address & 0xFF);
-            request[4] = 0x00;
-            request[5] = 0x02;
-            request[6] = 0x04;
-            request[7] = floatBytes[0];
-            request[8] = floatBytes[1];
-            request[9] = floatBytes[2];
-            request[10] = floatBytes[3];
-            Array.Copy(Crc16(request, 11), 0, request, 11, 2);
-
-            Console.WriteLine($"[ModbusDC] 发送写命令: 站址={_slaveAddress}, 寄存器=0x{address:X4}, 数据={BitConverter.ToString(request)}");
-            _serialPort.DiscardInBuffer();
-            _serialPort.Write(request, 0, 13);
-
-            var response = new byte[1024];
-            int total = 0;
-            var sw = System.Diagnostics.Stopwatch.StartNew();
-            while (sw.ElapsedMilliseconds < 500)
+            await _commandLock.WaitAsync(ct);
+            try
             {
-                if (_serialPort.BytesToRead > 0)
+                var request = new byte[13];
+                request[0] = (byte)_slaveAddress;
+                request[1] = 0x10;
+                request[2] = (byte)((address >> 8) & 0xFF);
+                request[3] = (byte)(address & 0xFF);
+                request[4] = 0x00;
+                request[5] = 0x02;
+                request[6] = 0x04;
+                request[7] = floatBytes[0];
+                request[8] = floatBytes[1];
+                request[9] = floatBytes[2];
+                request[10] = floatBytes[3];
+                Array.Copy(Crc16(request, 11), 0, request, 11, 2);
+
+                Console.WriteLine($"[ModbusDC] 发送写命令: 站址={_slaveAddress}, 寄存器=0x{address:X4}, 数据={BitConverter.ToString(request)}");
+                _serialPort.DiscardInBuffer();
+                _serialPort.Write(request, 0, 13);
+
+                var response = new byte[1024];
+                int total = 0;
+                var sw = System.Diagnostics.Stopwatch.StartNew();
+                while (sw.ElapsedMilliseconds < 500)
                 {
-                    int read = _serialPort.Read(response, total, _serialPort.BytesToRead);
-                    total += read;
-                    // A normal function-16 reply is 8 bytes. An exception reply is only 5 bytes,
-                    // so it ends the wait as a timeout instead.
-                    if (total >= 8) break;
+                    if (_serialPort.BytesToRead > 0)
+                    {
+                        int read = _serialPort.Read(response, total, _serialPort.BytesToRead);
+                        total += read;
+                        // A normal function-16 reply is 8 bytes. An exception reply is only 5 bytes,
+                        // so it ends the wait as a timeout instead.
+                        if (total >= 8) break;
+                    }
+                    await Task.Delay(10, ct);
                 }
-                await Task.Delay(10, ct);
-            }
             
-            if (total >= 8)
-            {
-                var respBytes = response[..total];
-                Console.WriteLine($"[ModbusDC] 收到响应: {BitConverter.ToString(respBytes)}");
-                if (respBytes[1] == 0x90) 
-                    throw new Exception($"Modbus 写异常: 异常码 {respBytes[2]}");
-                Console.WriteLine($"[ModbusDC] 写入成功: 寄存器 0x{address:X4}");
+                if (total >= 8)
+                {
+                    var respBytes = response[..total];
+                    Console.WriteLine($"[ModbusDC] 收到响应: {BitConverter.ToString(respBytes)}");
+                    if (respBytes[1] == 0x90) 
+                        throw new Exception($"Modbus 写异常: 异常码 {respBytes[2]}");
+                    Console.WriteLine($"[ModbusDC] 写入成功: 寄存器 0x{address:X4}");
+                }
+                else
+                {
+                    throw new TimeoutException($"Modbus 写寄存器超时 (0x{address:X4})");
+                }
             }
-            else
-            {
-                throw new TimeoutException($"Modbus 写寄存器超时 (0x{address:X4})");
-            }
+            finally { _commandLock.Release(); }
         }
 
         /// <summary>
