@@ -11,8 +11,8 @@ namespace ChipViewer.Infrastructure.Services;
 
 /// <summary>
 /// Drives one Modbus RTU power supply exposed as the single channel "DC1". All traffic is request
-/// then reply on one serial port with no locking, so the poll loop and the set commands can
-/// interleave frames on the wire.
+/// then reply on one serial port, serialised by _serialLock, so the poll loop and the set commands
+/// never interleave frames on the wire.
 /// </summary>
 public class BrDcModbusService : IDcService, IDisposable
 {
@@ -34,6 +34,7 @@ public class BrDcModbusService : IDcService, IDisposable
     private bool _isRemoteMode = false;
 
     private CancellationTokenSource? _readLoopCts;
+    private readonly SemaphoreSlim _serialLock = new(1, 1);
 
     /// <summary>
     /// Register addresses on the instrument. Voltage and current setpoints and readbacks are 32-bit
@@ -153,8 +154,8 @@ public class BrDcModbusService : IDcService, IDisposable
 
     public Task SetChannelAsync(string channelName, double voltage, double currentLimit, CancellationToken ct = default)
     {
-        // The voltage and current writes are started together. Each writes to the port and waits
-        // for its own reply, so their frames and replies can overlap.
+        // The voltage and current writes are started together. Each takes the serial lock for its
+        // frame and reply, so they go out one after the other.
         return Task.WhenAll(
             SetVoltageAsync(channelName, voltage, ct),
             SetCurrentAsync(channelName, currentLimit, ct)
@@ -210,25 +211,31 @@ public class BrDcModbusService : IDcService, IDisposable
         byte[] frame = BuildWriteSingleRegisterFrame(addr, value);
         Console.WriteLine($"[BrDcModbusService] Setting mode: {(remote ? "remote" : "local")}, sending: {BitConverter.ToString(frame)}");
 
-        _serialPort!.Write(frame, 0, frame.Length);
+        await _serialLock.WaitAsync(ct);
+        try
+        {
+            _serialPort!.Write(frame, 0, frame.Length);
 
-        byte[] response = new byte[8];
-        // A reply of eight bytes or more is taken as success. Its contents and CRC are not
-        // checked.
-        int read = await ReadWithTimeoutAsync(response, 0, 8, 500, ct);
-        if (read >= 8)
-        {
-            Console.WriteLine($"[BrDcModbusService] Mode response: {BitConverter.ToString(response, 0, read)}");
-            _isRemoteMode = remote;
+            byte[] response = new byte[8];
+            // A reply of eight bytes or more is taken as success. Its contents and CRC are not
+            // checked.
+            int read = await ReadWithTimeoutAsync(response, 0, 8, 500, ct);
+            if (read >= 8)
+            {
+                Console.WriteLine($"[BrDcModbusService] Mode response: {BitConverter.ToString(response, 0, read)}");
+                _isRemoteMode = remote;
+            }
+            else
+            {
+                Console.WriteLine($"[BrDcModbusService] Mode switch timeout, read {read} bytes");
+            }
         }
-        else
-        {
-            Console.WriteLine($"[BrDcModbusService] Mode switch timeout, read {read} bytes");
-        }
+        finally { _serialLock.Release(); }
     }
 
     private async Task<bool> WriteSingleRegisterAsync(ushort address, ushort value, CancellationToken ct = default)
     {
+        await _serialLock.WaitAsync(ct);
         try
         {
             byte[] frame = BuildWriteSingleRegisterFrame(address, value);
@@ -247,10 +254,12 @@ public class BrDcModbusService : IDcService, IDisposable
             Console.WriteLine($"[BrDcModbusService] Write register {address:X4} failed: {ex.Message}");
             return false;
         }
+        finally { _serialLock.Release(); }
     }
 
     private async Task<bool> WriteRegistersAsync(ushort address, int registerCount, ushort[] values, CancellationToken ct = default)
     {
+        await _serialLock.WaitAsync(ct);
         try
         {
             byte[] frame = BuildWriteMultipleRegistersFrame(address, registerCount, values);
@@ -269,6 +278,7 @@ public class BrDcModbusService : IDcService, IDisposable
             Console.WriteLine($"[BrDcModbusService] Write registers {address:X4} failed: {ex.Message}");
             return false;
         }
+        finally { _serialLock.Release(); }
     }
 
     private async Task ReadLoopAsync(CancellationToken token)
@@ -319,6 +329,7 @@ public class BrDcModbusService : IDcService, IDisposable
 
     private async Task<ushort[]?> ReadRegistersAsync(ushort address, int count, CancellationToken ct = default)
     {
+        await _serialLock.WaitAsync(ct);
         try
         {
             byte[] frame = BuildReadRegistersFrame(address, count);
@@ -347,6 +358,7 @@ public class BrDcModbusService : IDcService, IDisposable
         {
             return null;
         }
+        finally { _serialLock.Release(); }
     }
 
     private byte[] BuildReadRegistersFrame(ushort address, int count)
