@@ -1,0 +1,183 @@
+using System.Diagnostics;
+using System.IO.Ports;
+using ChipViewer.Infrastructure.Modbus;
+using ChipViewer.Infrastructure.Services;
+using ChipViewer.UI.ViewModels;
+using DcSupplySimulator;
+
+namespace ChipViewer.Tests;
+
+public class DcSupplyTests
+{
+    /// <summary>A socat pseudo-terminal pair stands in for the cable; the stand-in supply, if any, serves the far end.</summary>
+    private sealed class SupplyLine : IDisposable
+    {
+        private readonly Process _socat;
+        private readonly CancellationTokenSource _stop = new();
+        private readonly string _dir = Directory.CreateTempSubdirectory("dc").FullName;
+        public string PortPath { get; }
+        public DcSupply? Supply { get; }
+
+        public SupplyLine(SupplyModel? model)
+        {
+            PortPath = Path.Combine(_dir, "x1");
+            var far = Path.Combine(_dir, "x2");
+            _socat = Process.Start("socat", $"pty,raw,echo=0,link={PortPath} pty,raw,echo=0,link={far}");
+            var sw = Stopwatch.StartNew();
+            while (!(File.Exists(PortPath) && File.Exists(far)) && sw.ElapsedMilliseconds < 5000) Thread.Sleep(20);
+            if (model is not { } m) return;
+            Supply = new DcSupply(m);
+            var port = new SerialPort(far);
+            port.Open();
+            Task.Run(() => { using (port) Supply.Serve(port, _stop.Token); });
+        }
+
+        public void Dispose()
+        {
+            _stop.Cancel();
+            if (!_socat.HasExited) _socat.Kill();
+            _socat.WaitForExit();
+            if (Directory.Exists(_dir)) Directory.Delete(_dir, true);
+        }
+    }
+
+    private static async Task Until(Func<bool> condition)
+    {
+        var sw = Stopwatch.StartNew();
+        while (!condition())
+        {
+            Assert.True(sw.ElapsedMilliseconds < 5000, "timed out");
+            await Task.Delay(20);
+        }
+    }
+
+    private static async Task<ModbusDcService> ConnectedModbusDc(SupplyLine line)
+    {
+        var dc = new ModbusDcService();
+        dc.Configure(line.PortPath, slaveAddress: 1, baudRate: 9600);
+        await dc.ConnectAsync();
+        return dc;
+    }
+
+    [Fact]
+    public async Task DcPanel_ConnectReadBackSetChannelOutputOnOff()
+    {
+        using var line = new SupplyLine(SupplyModel.ModbusDc);
+        var supply = line.Supply!;
+        supply.SetFloat(0x01, 5);
+        supply.SetFloat(0x03, 1);
+        var dc = new ModbusDcService();
+        dc.Configure(line.PortPath, slaveAddress: 1, baudRate: 9600);
+        var vm = new DcViewModel(dc);
+        var ch = dc.Channels[0];
+
+        await vm.Connect();
+        Assert.True(vm.IsConnected);
+        Assert.True(supply.Remote);
+        Assert.Equal((5.0, 1.0), (ch.ActualVoltage, ch.ActualCurrent));
+        Assert.Equal((5.0, 1.0), (ch.Voltage, ch.Current));
+
+        ch.Voltage = 12;
+        ch.Current = 0.5;
+        await vm.SetChannel(ch);
+        Assert.Equal((12f, 0.5f), (supply.GetFloat(0x01), supply.GetFloat(0x03)));
+
+        await vm.TogglePower(true);
+        Assert.Equal(1, supply.Registers[0x05]);
+        await vm.ExecuteCommand();
+        // 12 V into the 10 ohm load asks 1.2 A, over the 0.5 A limit.
+        Assert.Equal(("CC", 12.0), (ch.Status, ch.ActualVoltage));
+
+        await vm.TogglePower(false);
+        Assert.Equal(0, supply.Registers[0x05]);
+        await vm.Disconnect();
+        Assert.False(vm.IsConnected);
+        Assert.False(supply.Remote);
+    }
+
+    [Fact]
+    public async Task DcPanel_MissingPortLeavesPanelNotConnected()
+    {
+        var dc = new ModbusDcService();
+        dc.Configure("/tmp/no-such-dc-port", slaveAddress: 1, baudRate: 9600);
+        var vm = new DcViewModel(dc);
+
+        await vm.Connect();
+
+        Assert.False(vm.IsConnected);
+        Assert.True(vm.ConnectionError);
+        Assert.False(dc.IsConnected);
+    }
+
+    [Fact]
+    public async Task ModbusDc_FailedReadReachesCallerAndKeepsChannelValues()
+    {
+        using var line = new SupplyLine(SupplyModel.ModbusDc);
+        line.Supply!.SetFloat(0x01, 5);
+        var dc = await ConnectedModbusDc(line);
+        line.Dispose(); // the cable is pulled
+
+        await Assert.ThrowsAnyAsync<Exception>(() => dc.ExecuteCommandAsync());
+        Assert.Equal(5, dc.Channels[0].ActualVoltage);
+    }
+
+    [Fact]
+    public async Task ModbusDc_PollAndCommandTogetherBothComplete()
+    {
+        using var line = new SupplyLine(SupplyModel.ModbusDc);
+        var dc = await ConnectedModbusDc(line);
+
+        await Task.WhenAll(dc.ExecuteCommandAsync(), dc.SetChannelAsync("CH1", 12, 0.5), dc.TogglePowerAsync(true));
+
+        Assert.Equal((12f, 0.5f), (line.Supply!.GetFloat(0x01), line.Supply.GetFloat(0x03)));
+        Assert.Equal(1, line.Supply.Registers[0x05]);
+    }
+
+    // BrDcModbusService opens its port with DtrEnable and RtsEnable; a Linux pseudo-terminal has no
+    // modem lines, so SerialPort.Open throws IOException (ENOTTY) there. The test passes over a line
+    // that carries them (e.g. the pty with an LD_PRELOAD shim answering TIOCMGET/TIOCMSET).
+    [Fact(Skip = "a pseudo-terminal has no DTR/RTS lines, which BrDcModbusService sets on open")]
+    public async Task BrDc_ConnectSetChannelPollOutputOnOffDisconnect()
+    {
+        using var line = new SupplyLine(SupplyModel.BrDc);
+        var supply = line.Supply!;
+        var dc = new BrDcModbusService(line.PortPath, readIntervalMs: 20);
+        var ch = dc.Channels[0];
+
+        await dc.ConnectAsync();
+        Assert.True(supply.Remote);
+        await dc.SetChannelAsync("DC1", 12, 0.5);
+        Assert.Equal((12f, 0.5f), (supply.GetFloat(0x01), supply.GetFloat(0x03)));
+
+        await dc.TogglePowerAsync(true);
+        Assert.Equal(1, supply.Registers[0x1B]);
+        await Until(() => ch.Status == "CC");
+        Assert.Equal((5.0, 0.5), (ch.ActualVoltage, ch.ActualCurrent));
+
+        await dc.TogglePowerAsync(false);
+        Assert.Equal(0, supply.Registers[0x1B]);
+        await Until(() => ch.Status == "CV" && ch.ActualVoltage == 0);
+
+        await dc.DisconnectAsync();
+        Assert.False(dc.IsConnected);
+        Assert.False(supply.Remote);
+    }
+
+    [Fact]
+    public async Task ComPortProbe_FindsTheSupplyAndNothingOnASilentPort()
+    {
+        var scanner = new ComPortScannerService();
+        using (var line = new SupplyLine(SupplyModel.ModbusDc))
+            Assert.Equal(line.PortPath, (await scanner.IdentifyModbusDeviceAsync(line.PortPath))?.PortName);
+        using (var silent = new SupplyLine(null))
+            Assert.Null(await scanner.IdentifyModbusDeviceAsync(silent.PortPath, 300));
+    }
+
+    [Fact]
+    public void ComPortScan_ListsThePortsTheSystemReports()
+    {
+        var ports = new ComPortScannerService().ScanComPorts();
+
+        Assert.Equal(SerialPort.GetPortNames(), ports.Select(p => p.PortName));
+    }
+}
