@@ -134,9 +134,8 @@ public class DcSupplyTests
     }
 
     // BrDcModbusService opens its port with DtrEnable and RtsEnable; a Linux pseudo-terminal has no
-    // modem lines, so SerialPort.Open throws IOException (ENOTTY) there. The test passes over a line
-    // that carries them (e.g. the pty with an LD_PRELOAD shim answering TIOCMGET/TIOCMSET).
-    [Fact(Skip = "a pseudo-terminal has no DTR/RTS lines, which BrDcModbusService sets on open")]
+    // modem lines, so this test runs with stubs/PtyModemLines preloaded (README, .ci/run).
+    [Fact]
     public async Task BrDc_ConnectSetChannelPollOutputOnOffDisconnect()
     {
         using var line = new SupplyLine(SupplyModel.BrDc);
