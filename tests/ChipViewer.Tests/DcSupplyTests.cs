@@ -29,7 +29,8 @@ public class DcSupplyTests
             Supply = new DcSupply(m);
             var port = new SerialPort(far);
             port.Open();
-            Task.Run(() => { using (port) Supply.Serve(port, _stop.Token); });
+            // A thread of its own: a busy thread pool must not keep the supply from answering.
+            Task.Factory.StartNew(() => { using (port) Supply.Serve(port, _stop.Token); }, TaskCreationOptions.LongRunning);
         }
 
         public void Dispose()
