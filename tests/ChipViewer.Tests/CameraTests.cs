@@ -54,8 +54,7 @@ public class CameraTests
         await vm.Connect();
         await vm.StartLive();
         Assert.True(cam.State.IsLive);
-        for (int i = 0; i < 100 && Frames(cam) == 0; i++) await Task.Delay(50);
-        Assert.True(Frames(cam) > 0);
+        await Poll.Until(() => Frames(cam) > 0);
         await vm.StartLive(); // a second click while the loop runs must not leave it beyond stop's reach
 
         await vm.StopLive();

@@ -42,16 +42,6 @@ public class DcSupplyTests
         }
     }
 
-    private static async Task Until(Func<bool> condition)
-    {
-        var sw = Stopwatch.StartNew();
-        while (!condition())
-        {
-            Assert.True(sw.ElapsedMilliseconds < 5000, "timed out");
-            await Task.Delay(20);
-        }
-    }
-
     private static async Task<ModbusDcService> ConnectedModbusDc(SupplyLine line)
     {
         var dc = new ModbusDcService();
@@ -151,12 +141,12 @@ public class DcSupplyTests
 
         await dc.TogglePowerAsync(true);
         Assert.Equal(1, supply.Registers[0x1B]);
-        await Until(() => ch.Status == "CC");
+        await Poll.Until(() => ch.Status == "CC");
         Assert.Equal((5.0, 0.5), (ch.ActualVoltage, ch.ActualCurrent));
 
         await dc.TogglePowerAsync(false);
         Assert.Equal(0, supply.Registers[0x1B]);
-        await Until(() => ch.Status == "CV" && ch.ActualVoltage == 0);
+        await Poll.Until(() => ch.Status == "CV" && ch.ActualVoltage == 0);
 
         await dc.DisconnectAsync();
         Assert.False(dc.IsConnected);

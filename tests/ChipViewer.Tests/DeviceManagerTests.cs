@@ -13,13 +13,6 @@ public class DeviceManagerTests
     // As App registers it: IDeviceManagerService -> DeviceManagerService, whose heartbeat beats every second.
     private static IDeviceManagerService NewManager() => new DeviceManagerService();
 
-    private static async Task WaitFor(Func<bool> condition)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(5);
-        while (!condition() && DateTime.UtcNow < deadline) await Task.Delay(50);
-        Assert.True(condition());
-    }
-
     [Fact]
     public async Task Scan_WithoutWmiOrCamera_ListsNothingAndDoesNotThrow()
     {
@@ -69,13 +62,13 @@ public class DeviceManagerTests
 
         // Unplugged: the heartbeat's ping fails.
         await camera.DisconnectAsync();
-        await WaitFor(() => events.Contains(("CAM_INDEX_0", DeviceStatus.Offline)));
+        await Poll.Until(() => events.Contains(("CAM_INDEX_0", DeviceStatus.Offline)));
         Assert.Equal(DeviceStatus.Offline, row.Status);
         Assert.False(dm.AreAllRequiredDevicesOnline());
 
         // Plugged back: the heartbeat brings it back.
         await camera.ConnectAsync(0);
-        await WaitFor(() => events.Last() == ("CAM_INDEX_0", DeviceStatus.Online));
+        await Poll.Until(() => events.Last() == ("CAM_INDEX_0", DeviceStatus.Online));
         Assert.Equal(DeviceStatus.Online, row.Status);
         Assert.True(dm.AreAllRequiredDevicesOnline());
 
