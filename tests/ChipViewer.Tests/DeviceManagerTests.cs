@@ -8,6 +8,7 @@ using ChipViewer.UI.Adapters;
 
 namespace ChipViewer.Tests;
 
+[Collection("XDG_CONFIG_HOME")]
 public class DeviceManagerTests
 {
     // As App registers it: IDeviceManagerService -> DeviceManagerService, whose heartbeat beats every second.

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Runtime.CompilerServices;
+using System.Text.Json.Nodes;
 
 
 namespace ChipViewer.UI.Locale
@@ -41,7 +42,8 @@ namespace ChipViewer.UI.Locale
                     // Bindings made by LExtension listen to this property name. Raising it makes
                     // every localized text read its string again.
                     OnPropertyChanged(nameof(CurrentCulture));
-                    // Runs on every real change, including the ones made during Initialize.
+                    // Runs on every real change; system detection during Initialize does not come
+                    // through here.
                     SaveSetting();
                 }
             }
@@ -93,12 +95,12 @@ namespace ChipViewer.UI.Locale
                 // UI culture names look like "zh-CN", "zh-TW" or "en-GB". Every "zh" variant maps
                 // to zh-CN, and everything else maps to en-US.
                 var culture = System.Threading.Thread.CurrentThread.CurrentUICulture.Name;
+                // Only the default is set, through the field, so nothing is saved over the user's
+                // choice before LoadSetting reads it.
                 if (culture.StartsWith("zh"))
-                    CurrentCulture = "zh-CN";
+                    _currentCulture = "zh-CN";
                 else
-                    CurrentCulture = "en-US";
-                // Property writes above can reach the file-system save. Any exception keeps the
-                // culture as it stood.
+                    _currentCulture = "en-US";
                 System.Console.WriteLine($"[LanguageService] Auto-detected system language: {CurrentCulture}");
             }
             catch { /* Keep default zh-CN */ }
@@ -498,10 +500,10 @@ namespace ChipViewer.UI.Locale
                 // The file write fails if the ChipViewer folder does not exist yet. Creating an
                 // existing folder does nothing.
                 System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path)!);
-                // The whole file is replaced with a single field, for example
-                // {"language":"en-US"}.
-                var json = $"{{\"language\":\"{_currentCulture}\"}}";
-                System.IO.File.WriteAllText(path, json);
+                // Only the language key is replaced; the theme key already in the file is kept.
+                var settings = (System.IO.File.Exists(path) ? JsonNode.Parse(System.IO.File.ReadAllText(path)) as JsonObject : null) ?? new JsonObject();
+                settings["language"] = _currentCulture;
+                System.IO.File.WriteAllText(path, settings.ToJsonString());
             }
             catch { }
         }
@@ -516,14 +518,12 @@ namespace ChipViewer.UI.Locale
                 if (System.IO.File.Exists(path))
                 {
                     var json = System.IO.File.ReadAllText(path);
-                    // The file is read as text, not parsed as JSON. The key only has to appear
-                    // somewhere in it.
+                    // A quick text check first: the key only has to appear somewhere in the file.
                     if (json.Contains("\"language\""))
                     {
-                        // Split on quotes: {"language":"en-US"} gives pieces ["{", "language",
-                        // ":", "en-US", "}"], so index 3 is the value. Fewer than four pieces
-                        // throws IndexOutOfRange, and the catch below handles it.
-                        var lang = json.Split('"')[3] ?? _currentCulture;
+                        // The value is read by its key, wherever it stands in the file. Text
+                        // that is not JSON throws, and the catch below handles it.
+                        var lang = JsonNode.Parse(json)?["language"]?.GetValue<string>() ?? _currentCulture;
                         // Only the two supported cultures are accepted. Any other value keeps the
                         // current culture.
                         if (lang == "zh-CN" || lang == "en-US") CurrentCulture = lang;

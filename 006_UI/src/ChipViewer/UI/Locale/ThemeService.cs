@@ -1,5 +1,6 @@
 using System;
 using System.Reflection;
+using System.Text.Json.Nodes;
 using System.Windows;
 
 
@@ -199,9 +200,10 @@ namespace ChipViewer.UI.Locale
                 var path = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "ChipViewer", "settings.json");
                 System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path)!);
                 var theme = IsDarkMode ? "dark" : "light";
-                // Whole file replaced, for example {"theme":"light"}.
-                var json = $"{{\"theme\":\"{theme}\"}}";
-                System.IO.File.WriteAllText(path, json);
+                // Only the theme key is replaced; the language key already in the file is kept.
+                var settings = (System.IO.File.Exists(path) ? JsonNode.Parse(System.IO.File.ReadAllText(path)) as JsonObject : null) ?? new JsonObject();
+                settings["theme"] = theme;
+                System.IO.File.WriteAllText(path, settings.ToJsonString());
             }
             catch { }
         }
@@ -215,12 +217,12 @@ namespace ChipViewer.UI.Locale
                 if (System.IO.File.Exists(path))
                 {
                     var json = System.IO.File.ReadAllText(path);
-                    // Text check only, as in the language service.
+                    // Quick text check first, as in the language service.
                     if (json.Contains("\"theme\""))
                     {
-                        // Index 3 of the quote-split text: {"theme":"light"} gives "light". Any
+                        // The value is read by its key, wherever it stands in the file. Any
                         // value other than "dark" selects the light theme.
-                        var theme = json.Split('"')[3] ?? "dark";
+                        var theme = JsonNode.Parse(json)?["theme"]?.GetValue<string>() ?? "dark";
                         // Runs through the setter, so a saved "light" applies the theme and saves
                         // the file again.
                         IsDarkMode = theme == "dark";
