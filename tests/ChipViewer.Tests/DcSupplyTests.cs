@@ -101,6 +101,21 @@ public class DcSupplyTests
     }
 
     [Fact]
+    public async Task DcPanel_QueryWhenTheSupplyStopsAnsweringDoesNotThrowAndStaysConnected()
+    {
+        using var line = new SupplyLine(SupplyModel.ModbusDc);
+        var dc = new ModbusDcService();
+        dc.Configure(line.PortPath, slaveAddress: 1, baudRate: 9600);
+        var vm = new DcViewModel(dc);
+        await vm.Connect();
+        line.Dispose(); // the cable is pulled
+
+        await vm.ExecuteCommand();
+
+        Assert.True(vm.IsConnected);
+    }
+
+    [Fact]
     public async Task ModbusDc_FailedReadReachesCallerAndKeepsChannelValues()
     {
         using var line = new SupplyLine(SupplyModel.ModbusDc);

@@ -97,7 +97,7 @@ public class ComPortScannerService
             {
                 return new PortDeviceDetail
                 {
-                    Description = port["DeviceDescription"]?.ToString(),
+                    Description = port["Description"]?.ToString(),
                     DeviceId = port["DeviceID"]?.ToString(),
                     FriendlyName = port["Name"]?.ToString()
                 };

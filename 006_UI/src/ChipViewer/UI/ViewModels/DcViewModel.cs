@@ -139,7 +139,14 @@ public partial class DcViewModel : ObservableObject
     public async Task ExecuteCommand()
     {
         if (!IsConnected) return;
-        await _dcService.ExecuteCommandAsync();
+        try
+        {
+            await _dcService.ExecuteCommandAsync();
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine($"[DcViewModel] 查询失败: {ex.Message}");
+        }
     }
 
     /// <summary>应用通道设定值到电源</summary>

@@ -904,6 +904,14 @@ public partial class DeviceManagerViewModel : ObservableObject
                     // Connected without checking IsConnected.
                     connected = true;
                     Console.WriteLine($"[DeviceManagerViewModel] COM 端口连接成功: {port.PortName}");
+
+                    // 同步 DcViewModel 状态, as ToggleDeviceConnection does
+                    if ((System.Windows.Application.Current.MainWindow as MainWindow)?.ViewModel?.Dc is DcViewModel dcVm)
+                    {
+                        dcVm.IsConnected = true;
+                        dcVm.DeviceName = port.DeviceName;
+                        dcVm.ConnectionError = false;
+                    }
                 }
                 catch (Exception ex)
                 {

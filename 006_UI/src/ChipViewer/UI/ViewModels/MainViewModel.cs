@@ -220,8 +220,7 @@ public partial class MainViewModel : ObservableObject
                     try
                     {
                         System.Console.WriteLine($"[MainViewModel] 自动连接相机: {selectedRecord.DeviceName}...");
-                        // ConnectAsync is given 0 whatever the record's capture index was.
-                        await Camera.ActiveCameraService.ConnectAsync(0);
+                        await Camera.ActiveCameraService.ConnectAsync(selectedRecord.VideoCaptureIndex);
                         System.Console.WriteLine($"[MainViewModel] 相机连接成功...");
                         
                         // Live preview starts 300 ms after the connect returns; IsConnected is set
