@@ -140,7 +140,7 @@ public class DcSupplyTests
     }
 
     // BrDcModbusService opens its port with DtrEnable and RtsEnable; a Linux pseudo-terminal has no
-    // modem lines, so this test runs with stubs/PtyModemLines preloaded (README, .ci/run).
+    // modem lines, so this test runs with stubs/PtyModemLines, which the test project builds and preloads.
     [Fact]
     public async Task BrDc_ConnectSetChannelPollOutputOnOffDisconnect()
     {
