@@ -81,6 +81,21 @@ public partial class DeviceManagerViewModel : ObservableObject
         OnPropertyChanged(nameof(DeviceManager));
     }
 
+    /// <summary>
+    /// Reaching the power-supply panel goes through the application's main window. If there is no
+    /// main window, or it is not a MainWindow, the exception is swallowed and null is returned, so
+    /// the callers skip their panel-sync steps.
+    /// </summary>
+    private static DcViewModel? FindDcViewModel()
+    {
+        try
+        {
+            var mainWindow = System.Windows.Application.Current.MainWindow as MainWindow;
+            return mainWindow?.ViewModel?.Dc;
+        }
+        catch { return null; }
+    }
+
     [RelayCommand]
     public async Task ToggleDeviceConnection(ManagedDevice? device)
     {
@@ -89,16 +104,7 @@ public partial class DeviceManagerViewModel : ObservableObject
         try
         {
             // 获取 DcViewModel（通过 Application 资源）
-            DcViewModel? dcVm = null;
-            // Reaching the power-supply panel goes through the application's main window. If there
-            // is no main window, or it is not a MainWindow, the exception is swallowed and dcVm
-            // stays null, so the panel-sync steps below are skipped.
-            try
-            {
-                var mainWindow = System.Windows.Application.Current.MainWindow as MainWindow;
-                dcVm = mainWindow?.ViewModel?.Dc;
-            }
-            catch { }
+            DcViewModel? dcVm = FindDcViewModel();
 
             if (device.Status == DeviceStatus.Online)
             {
@@ -906,7 +912,7 @@ public partial class DeviceManagerViewModel : ObservableObject
                     Console.WriteLine($"[DeviceManagerViewModel] COM 端口连接成功: {port.PortName}");
 
                     // 同步 DcViewModel 状态, as ToggleDeviceConnection does
-                    if ((System.Windows.Application.Current.MainWindow as MainWindow)?.ViewModel?.Dc is DcViewModel dcVm)
+                    if (FindDcViewModel() is DcViewModel dcVm)
                     {
                         dcVm.IsConnected = true;
                         dcVm.DeviceName = port.DeviceName;
