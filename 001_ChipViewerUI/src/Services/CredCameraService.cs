@@ -54,8 +54,8 @@ public class CredCameraService : ICameraServiceEx, ICameraService, System.Compon
     public string DeviceName => CameraName;
 
     /// <summary>
-    /// Both the initialized flag and a positive handle are needed; ConnectAsync sets only the flag,
-    /// so this stays false while the handle is -1.
+    /// Both the initialized flag and a positive handle are needed; ConnectAsync sets both, taking
+    /// the handle from the SDK's initialization.
     /// </summary>
     public bool IsConnected => _isInitialized && _deviceHandle > 0;
 
@@ -83,11 +83,12 @@ public class CredCameraService : ICameraServiceEx, ICameraService, System.Compon
         get => _state;
         set
         {
-            // Change notification fires only when the value really changes.
+            // Both change notifications fire only when the value really changes.
             if (_state != value)
             {
                 _state = value;
                 OnPropertyChanged(nameof(State));
+                OnStateChanged?.Invoke();
             }
         }
     }
@@ -116,7 +117,7 @@ public class CredCameraService : ICameraServiceEx, ICameraService, System.Compon
     /// </summary>
     public async Task ConnectAsync(int index = 0, string? name = null, CancellationToken ct = default)
     {
-        await CredCam.InitializeAsync();
+        _deviceHandle = await CredCam.InitializeAsync();
         // The return code of the name call is not checked.
         GetCameraName(CurrentSession, _name);
         _cameraName = _name.ToString();
