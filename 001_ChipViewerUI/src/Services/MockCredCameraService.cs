@@ -165,15 +165,15 @@ namespace ChipViewer.UI.Services
         }
 
         /// <summary>
-        /// Reads the emulator twice, once to test and once to store. A negative reading (for
-        /// example -20 against the -60..60 range) fails the test and the last cached value is
-        /// returned instead.
+        /// Stores and returns the emulator's reading, negative ones included (for example -20 in
+        /// the -60..60 range); the last cached value is returned only without an emulator or on
+        /// an exception.
         /// </summary>
         public double GetSensorTemperature()
         {
             try
             {
-                if (emulator != null && emulator.ReadSensorTemperature() >= 0)
+                if (emulator != null)
                 {
                     _sensorTemperature = emulator.ReadSensorTemperature();
                     return _sensorTemperature;
@@ -242,14 +242,14 @@ namespace ChipViewer.UI.Services
         }
 
         /// <summary>
-        /// Unlike GetSensorTemperature, a negative reading, a missing emulator or an exception
-        /// returns 0.0 here rather than the cached value.
+        /// Unlike GetSensorTemperature, a missing emulator or an exception returns 0.0 here rather
+        /// than the cached value.
         /// </summary>
         public double GetTintValue()
         {
             try
             {
-                if (emulator != null && emulator.ReadTint() >= 0)
+                if (emulator != null)
                 {
                     _tintValue = emulator.ReadTint();
                     return _tintValue;
@@ -269,9 +269,9 @@ namespace ChipViewer.UI.Services
                 if (emulator != null)
                 {
                     // The emulator takes whole numbers and the cast truncates toward zero: 2.7 is
-                    // sent as 2 and -2.7 as -2, while the cache keeps the unrounded value.
+                    // sent as 2 and -2.7 as -2, and the cache keeps the value that was sent.
                     emulator.SetTint((int)tint);
-                    _tintValue = tint;
+                    _tintValue = (int)tint;
                     return true;
                 }
                 return false;
