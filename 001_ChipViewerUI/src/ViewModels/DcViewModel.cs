@@ -73,7 +73,7 @@ public partial class DcViewModel : ObservableObject
     [RelayCommand]
     public async Task ExecuteCommand()
     {
-        await DcService.ExecCommandAsync("START\\r\\n");
+        await DcService.ExecCommandAsync("START\r\n");
     }
 
     [RelayCommand]
