@@ -82,18 +82,18 @@ namespace ChipViewer.UI.Locale
                             }
                         }
                         
-                        if (existingIndex >= 0)
-                        {
-                            resources.MergedDictionaries.RemoveAt(existingIndex);
-                        }
-                        
                         // A Strings.<culture>.xaml file must exist for every saved culture, for
                         // example Strings.de-DE.xaml for de-DE. If it is missing, the catch below
-                        // leaves the old table already removed.
+                        // keeps the old table, which is removed only after the new one is added.
                         resources.MergedDictionaries.Add(new ResourceDictionary
                         {
                             Source = new Uri($"Resources/Strings.{culture.Name}.xaml", UriKind.Relative)
                         });
+                        
+                        if (existingIndex >= 0)
+                        {
+                            resources.MergedDictionaries.RemoveAt(existingIndex);
+                        }
                         
                         // The culture is applied only after the dictionary swap succeeds.
                         CultureInfo.CurrentCulture = culture;
