@@ -135,6 +135,7 @@ public partial class CameraViewModel : ObservableObject
         }
 
         var camera = SelectedCamera.Service;
+        var cameraName = SelectedCamera.DisplayName;
         ActiveCameraService = camera;
 
         // Unsubscribing first keeps the handler attached exactly once, even when Connect or
@@ -147,17 +148,17 @@ public partial class CameraViewModel : ObservableObject
         // callers observe IsConnected or ConnectionError instead.
         _ = Task.Run(async () =>
         {
+            bool connectSucceeded = false;
             try
             {
-                bool connectSucceeded = await camera.Connect();
+                connectSucceeded = await camera.Connect();
                 // A false result and an exception share the same cleanup: the error flag is raised
                 // and the active service is cleared, so service-gated commands return early.
                 if (!connectSucceeded)
                 {
-                    // SelectedCamera is read again from the pool thread here, so the logged name
-                    // is whatever is selected at that moment, which can differ from the camera
-                    // being connected.
-                    Log.Warning("[Camera] Connect returned false for {Name}", SelectedCamera.DisplayName);
+                    // The name is taken before the pool thread starts, so the log names the camera
+                    // being connected even if the selection has changed or been cleared since.
+                    Log.Warning("[Camera] Connect returned false for {Name}", cameraName);
                     System.Windows.Application.Current.Dispatcher.Invoke(() =>
                     {
                         ConnectionError = true;
@@ -188,18 +189,20 @@ public partial class CameraViewModel : ObservableObject
                 }
 
                 // The view model is populated from the camera's values before the stored exposure
-                // overrides Integration, so the override only affects the logged value and the
-                // local copy.
+                // overrides Integration, which is then sent to the camera and logged.
                 ApplyAcquisitionParams(acqParams);
 
                 // A stored exposure of zero or below means none is stored, and the camera's value
                 // is kept.
                 if (settings.CameraExposure > 0)
+                {
+                    camera.SetExposure(settings.CameraExposure);
                     acqParams.Integration = (float)settings.CameraExposure;
+                }
 
                 int actualDevices = camera.GetDeviceCount();
                 Log.Information("[Camera] Connected to {Name} — temp={Temp}°C, integration={Int}ms, emission={Em}ms, burstMode={Burst}, TriggerMode={TM}, burstMode=N{NBurst}_Int{IntMs}_Per{PerUs}_Ref{RefMs}",
-                    SelectedCamera.DisplayName, temp, acqParams.Integration, acqParams.Emission, acqParams.BurstMode,
+                    cameraName, temp, acqParams.Integration, acqParams.Emission, acqParams.BurstMode,
                     acqParams.TriggerMode, acqParams.BurstN, acqParams.BurstIntegMs, acqParams.BurstPeriodUs, acqParams.BurstRefillMs);
 
                 // Live acquisition starts automatically only when the camera's live thread is not
@@ -209,6 +212,7 @@ public partial class CameraViewModel : ObservableObject
                 System.Windows.Application.Current.Dispatcher.Invoke(() =>
                 {
                     IsConnected = true;
+                    ConnectionError = false;
                     Temperature = temp;
                     // Exactly one device reported marks the camera as this type; zero or several
                     // devices clear the flag.
@@ -224,13 +228,17 @@ public partial class CameraViewModel : ObservableObject
             }
             catch (Exception ex)
             {
-                Log.Error(ex, "[Camera] Connect failed for {Name}", SelectedCamera.DisplayName);
+                Log.Error(ex, "[Camera] Connect failed for {Name}", cameraName);
                 System.Windows.Application.Current.Dispatcher.Invoke(() =>
                 {
                     ConnectionError = true;
                     ActiveCameraService = null;
                     IsConnected = false;
                 });
+                // A camera that connected before the failure is released here, since Disconnect
+                // returns early once the active service is cleared.
+                if (connectSucceeded)
+                    camera.Disconnect();
             }
         });
     }
