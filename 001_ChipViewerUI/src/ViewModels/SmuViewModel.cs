@@ -43,8 +43,9 @@ public partial class SmuViewModel : ObservableObject
         }
         catch (Exception ex)
         {
-            // Any exception is reduced to this flag; IsConnected keeps its last value.
+            // Any exception is logged and raises this flag; IsConnected keeps its last value.
             ConnectionError = true;
+            Console.WriteLine($"[SmuViewModel] Connect failed: {ex.Message}");
         }
     }
 
