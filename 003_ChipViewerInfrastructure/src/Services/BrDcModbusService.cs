@@ -64,8 +64,8 @@ public class BrDcModbusService : IDcService, IDisposable
         var ch = _channels.FirstOrDefault(c => c.Name == channelName);
         if (ch == null) throw new ArgumentException($"Channel not found: {channelName}");
 
-        // BR series: register address = channel number, value = mV
-        return WriteRegisterAsync((ushort)ch.Id, (ushort)(voltage * 1000), ct);
+        // BR series: register address = channel number, value = mV, rounded to the nearest mV
+        return WriteRegisterAsync((ushort)ch.Id, (ushort)Math.Round(voltage * 1000), ct);
     }
 
     public Task SetCurrentAsync(string channelName, double current, CancellationToken ct = default)
@@ -76,7 +76,7 @@ public class BrDcModbusService : IDcService, IDisposable
 
         // Current-limit registers sit 8 above the voltage registers: CH1 current goes to register
         // 9 and CH4 to register 12, in milliamps.
-        return WriteRegisterAsync((ushort)(ch.Id + 8), (ushort)(current * 1000), ct);
+        return WriteRegisterAsync((ushort)(ch.Id + 8), (ushort)Math.Round(current * 1000), ct);
     }
 
     public async Task SetChannelAsync(string channelName, double voltage, double currentLimit, CancellationToken ct = default)
@@ -97,8 +97,9 @@ public class BrDcModbusService : IDcService, IDisposable
         // PowerOn changes before the write is sent, so it already reads the new value even if the
         // write then fails.
         PowerOn = on;
-        // BR series power control register: 0x0001 = on, 0x0000 = off
-        return WriteRegisterAsync(0x0001, (ushort)(on ? 1 : 0), ct);
+        // BR series output control register 0x001B (registers 1..4 are the channel voltages):
+        // 0x0001 = on, 0x0000 = off
+        return WriteRegisterAsync(0x001B, (ushort)(on ? 1 : 0), ct);
     }
 
     public async Task StartChannelAsync(string channelName, CancellationToken ct = default)

@@ -33,8 +33,10 @@ public class ComPortScannerService
         using var searcher = new ManagementObjectSearcher(
             "SELECT DeviceID, Name, Caption, Description, PNPDeviceID FROM Win32_PnPEntity WHERE Name LIKE '%(COM%'");
 
-        foreach (var item in searcher.Get())
+        using var results = searcher.Get();
+        foreach (var item in results)
         {
+            using var entity = item;
             var pnpDeviceId = item["PNPDeviceID"]?.ToString() ?? string.Empty;
             var vidMatch = Regex.Match(pnpDeviceId, @"VID_([0-9A-Fa-f]{4})", RegexOptions.IgnoreCase);
             var pidMatch = Regex.Match(pnpDeviceId, @"PID_([0-9A-Fa-f]{4})", RegexOptions.IgnoreCase);
@@ -108,8 +110,9 @@ public class ComPortScannerService
             {
                 try
                 {
-                    int addressToProbe = tryAsSmu ? 0x01 : 0x00;
-                    // At 115200 the probe uses address 1 even though tryAsSmu is false.
+                    // Both devices answer at slave address 1; address 0 is the Modbus broadcast,
+                    // which no slave answers, so it is never probed.
+                    int addressToProbe = 0x01;
                     if (baudRate == 115200) addressToProbe = 0x01;
 
                     // The using block closes the port at the end of each iteration, before the
@@ -178,9 +181,8 @@ public class ComPortScannerService
     {
         try
         {
-            // The low byte comes first, so the resulting two-character string reads low byte, then
-            // high byte.
-            var bytes = new byte[] { low, high };
+            // Registers are big-endian, so the high byte is the first character.
+            var bytes = new byte[] { high, low };
             return System.Text.Encoding.ASCII.GetString(bytes);
         }
         catch
@@ -208,7 +210,7 @@ public class ComPortInfo
     public string DeviceId { get; set; } = string.Empty;
     public string FriendlyName { get; set; } = string.Empty;
     public int BaudRate { get; set; }
-    public int Address { get; set; }
+    public int Address { get; set; } = 1;
     public string SoftwareVersion { get; set; } = string.Empty;
     public bool IsModbusDevice { get; set; }
     /// <summary>

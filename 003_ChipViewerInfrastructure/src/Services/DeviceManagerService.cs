@@ -47,7 +47,8 @@ public class DeviceManagerService : IDeviceManagerService
                 DeviceName = "USB Camera",
                 Type = DeviceType.Camera,
                 Status = DeviceStatus.Online,
-                ConnectionInfo = "USB: Index 0"
+                ConnectionInfo = "USB: Index 0",
+                VideoCaptureIndex = 0
             },
             new()
             {
@@ -55,7 +56,8 @@ public class DeviceManagerService : IDeviceManagerService
                 DeviceName = "USB Camera (Second)",
                 Type = DeviceType.Camera,
                 Status = DeviceStatus.Online,
-                ConnectionInfo = "USB: Index 1"
+                ConnectionInfo = "USB: Index 1",
+                VideoCaptureIndex = 1
             }
         };
 
@@ -152,7 +154,8 @@ public class DeviceManagerService : IDeviceManagerService
                     DeviceName = cameraName,
                     Type = DeviceType.Camera,
                     Status = DeviceStatus.Online,
-                    ConnectionInfo = $"USB: index {cameraIndex}"
+                    ConnectionInfo = $"USB: index {cameraIndex}",
+                    VideoCaptureIndex = cameraIndex
                 }
             };
             ManagedDevices.Add(cameraDevice);
@@ -195,12 +198,13 @@ public class DeviceManagerService : IDeviceManagerService
             var newStatus = isAlive ? DeviceStatus.Online : DeviceStatus.Offline;
 
             var managed = ManagedDevices.FirstOrDefault(d => d.DeviceId == deviceId);
-            // Status and LastSeen change only on a transition; a device that stays online keeps
-            // its old LastSeen.
+            // Status and LastSeen change only on a transition, which is then broadcast; a device
+            // that stays online keeps its old LastSeen.
             if (managed != null && managed.Status != newStatus)
             {
                 managed.Status = newStatus;
                 managed.LastSeen = DateTime.Now;
+                OnDeviceStatusChanged?.Invoke(deviceId, newStatus);
             }
         }
     }
@@ -218,15 +222,14 @@ public class DeviceManagerService : IDeviceManagerService
             return onlineCount == required.Count();
         }
 
-        // With no device of the type, the answer is whether anything at all is managed, so an
-        // empty list gives false.
-        return ManagedDevices.Any();
+        // With no device of the type, the required hardware is missing, so the answer is false.
+        return false;
     }
 
     public bool AreAllRequiredDevicesOnline()
     {
-        // This only checks that something is managed; online status is not looked at.
-        return ManagedDevices.Any();
+        // Something must be managed, and every managed device must be online.
+        return ManagedDevices.Any() && ManagedDevices.All(d => d.Status == DeviceStatus.Online);
     }
 }
 

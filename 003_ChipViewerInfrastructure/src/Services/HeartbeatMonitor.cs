@@ -17,6 +17,7 @@ public class HeartbeatMonitor : IDisposable
     private readonly System.Threading.Timer _heartbeatTimer;
     private bool _disposed;
     private bool _running;
+    private int _checking;
 
     public event Action<string, DeviceStatus>? OnDeviceStatusChanged;
 
@@ -69,15 +70,22 @@ public class HeartbeatMonitor : IDisposable
 
     private async Task CheckAllDevicesAsync()
     {
-        // A snapshot is taken so devices registered or removed during a pass do not disturb the
-        // loop.
-        var snapshot = new System.Collections.Generic.List<IHardwareDevice>(_trackedDevices.Values);
-        foreach (var device in snapshot)
+        // A pass that starts while the last one still runs is skipped, so no device is probed
+        // twice at once.
+        if (Interlocked.Exchange(ref _checking, 1) == 1) return;
+        try
         {
-            // Devices are pinged one after another, so one slow Ping delays all the rest. A pass
-            // longer than 5 s overlaps the next tick.
-            await Task.Run(() => CheckSingle(device)).ConfigureAwait(false);
+            // A snapshot is taken so devices registered or removed during a pass do not disturb
+            // the loop.
+            var snapshot = new System.Collections.Generic.List<IHardwareDevice>(_trackedDevices.Values);
+            foreach (var device in snapshot)
+            {
+                // Devices are pinged one after another, so one slow Ping delays all the rest. A
+                // pass longer than 5 s makes the next tick skip its pass.
+                await Task.Run(() => CheckSingle(device)).ConfigureAwait(false);
+            }
         }
+        finally { Interlocked.Exchange(ref _checking, 0); }
     }
 
     private void CheckSingle(IHardwareDevice device)

@@ -169,8 +169,9 @@ public partial class UsbCameraService : ICameraService, IDisposable
         {
             // OpenCV Exposure range [-13, -1]: smaller absolute value = shorter exposure
             var exposureValue = (float)(ms / 50.0 - 13);
-            // Throws NullReferenceException when no camera is connected.
-            _capture!.Set(VideoCaptureProperties.Exposure, exposureValue);
+            if (_capture == null)
+                throw new InvalidOperationException("Camera not connected");
+            _capture.Set(VideoCaptureProperties.Exposure, exposureValue);
         }
         return Task.CompletedTask;
     }

@@ -114,8 +114,11 @@ public class UsbScannerService : IDisposable
               FROM Win32_PnPEntity
               WHERE ClassGuid = '{0e378ec0-4b7a-11ce-8b3a-0080000080e0}'");
 
+        // The n-th video device listed, the skipped ones included, is taken as capture index n.
+        var nextIndex = 0;
         foreach (var item in searcher.Get())
         {
+            var captureIndex = nextIndex++;
             var deviceId = item["DeviceID"]?.ToString() ?? item["PNPDeviceID"]?.ToString() ?? "";
             if (string.IsNullOrEmpty(deviceId)) continue;
             var name = item["Name"]?.ToString() ?? item["Caption"]?.ToString() ?? string.Empty;
@@ -141,7 +144,8 @@ public class UsbScannerService : IDisposable
                 DeviceName = name,
                 VendorId = vid,
                 ProductId = pid,
-                IsCamera = isCamera
+                IsCamera = isCamera,
+                VideoCaptureIndex = captureIndex
             });
         }
 
@@ -151,8 +155,7 @@ public class UsbScannerService : IDisposable
         foreach (var candidate in list.Take(3))
         {
             using var probe = new VideoCapture();
-            // VideoCaptureIndex is never set in this method, so every candidate is probed at its
-            // default of -1.
+            // Each candidate is probed at its own capture index, set from its place in the list above.
             if (!probe.Open(candidate.VideoCaptureIndex, VideoCaptureAPIs.DSHOW))
             {
                 continue; // Not openable → skip
@@ -161,9 +164,9 @@ public class UsbScannerService : IDisposable
             // Warm-up read at probing stage
             probe.Grab();
 
-            var frame = new Mat();
+            using var frame = new Mat();
             var opened = probe.IsOpened();
-            // A candidate that fails to read is skipped, and its Mat is not disposed.
+            // A candidate that fails to read is skipped; its Mat is disposed either way.
             if (!opened || !probe.Read(frame) || frame == null || frame.Cols == 0 || frame.Rows == 0)
             {
                 continue; // Read failed → skip
@@ -200,7 +203,7 @@ public class UsbScannerService : IDisposable
             probe.Set(VideoCaptureProperties.FrameHeight, 480);
 
             // Read one frame first, then verify IsOpened
-            var frame = new Mat();
+            using var frame = new Mat();
             var readResult = probe.Read(frame);
 
             // frame.Empty()/IsOpened: Check from Read first; then IsOpened (VideoCapture instance state)
