@@ -113,7 +113,6 @@ public class ComPortScannerService
                     // Both devices answer at slave address 1; address 0 is the Modbus broadcast,
                     // which no slave answers, so it is never probed.
                     int addressToProbe = 0x01;
-                    if (baudRate == 115200) addressToProbe = 0x01;
 
                     // The using block closes the port at the end of each iteration, before the
                     // next baud rate opens it again.
