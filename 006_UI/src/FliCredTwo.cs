@@ -132,7 +132,7 @@ class FliCredTwo
 	[DllImport("FliSdk.dll", EntryPoint="FliCredTwo_getSnakeParam_V2")]
 	public static extern bool getSnakeParam(IntPtr context, string parameter, ref int value);
 	[DllImport("FliSdk.dll", EntryPoint="FliCredTwo_getPowers_V2")]
-	public static extern bool getPowers(IntPtr context, ref double extPeltierCurrent, ref double extPeltierVoltage, ref double extPeltierPower, int intPeltierCurrent, int intPeltierVoltage, int intPeltierPower);
+	public static extern bool getPowers(IntPtr context, ref double extPeltierCurrent, ref double extPeltierVoltage, ref double extPeltierPower, ref double intPeltierCurrent, ref double intPeltierVoltage, ref double intPeltierPower);
 
 	[DllImport("FliSdk.dll", EntryPoint="FliCredTwo_getPowerExternalPeltier_V2")]
 	public static extern bool getPowerExternalPeltier(IntPtr context, ref double current, ref double voltage, ref double power);

@@ -313,11 +313,10 @@ internal class FliImageProcessing
     public static extern void setMantiukMultiplicator(IntPtr context, int processingId, int multiplicator);
 
     /// <summary>
-    /// carto is a ref bool, so only one marshalled 4-byte BOOL's address is passed, not a bool
-    /// array, even though size is sent alongside it.
+    /// carto is the bad-pixel map, an array of size elements, each marshalled as a 4-byte BOOL.
     /// </summary>
     [DllImport(FliSdkDir.DIR, EntryPoint="FliImageProcessing_setBadPixelsCarto_V2")]
-    public static extern void setBadPixelsCarto(IntPtr context, int processingId, ref bool carto, int size);
+    public static extern void setBadPixelsCarto(IntPtr context, int processingId, bool[] carto, int size);
 
     [DllImport(FliSdkDir.DIR, EntryPoint="FliImageProcessing_enableBadPixelsCarto_V2")]
     public static extern void enableBadPixelsCarto(IntPtr context, int processingId, bool enable);

@@ -302,11 +302,10 @@ internal class FliSdk
     public static extern void removeImageProcessing(IntPtr context, int processingId);
 
     /// <summary>
-    /// image is passed by value here, while the 16b and raw variants take it by reference, so this
-    /// form cannot receive a value back from the native side.
+    /// image is a ref int, as in the 16b and raw variants, so the native side receives its address.
     /// </summary>
     [DllImport(FliSdkDir.DIR, EntryPoint="FliSdk_getProcessedImage_lv_V2")]
-    public static extern void getProcessedImage_lv(IntPtr context, int index, int image);
+    public static extern void getProcessedImage_lv(IntPtr context, int index, ref int image);
 
     /// <summary>
     /// image is a ref int, so the native side receives the address of one int.
