@@ -55,6 +55,7 @@ namespace ChipViewer.UI.Services
         public bool HasHotspot => _pipeline.HasHotspot;
 
         private CancellationTokenSource? _grabLoopCts;
+        private Task? _grabLoopTask;
 
         public ChipViewer.Core.Models.CameraState State
         {
@@ -190,8 +191,8 @@ namespace ChipViewer.UI.Services
 
         public Task DisconnectAsync(CancellationToken ct = default)
         {
-            // Live capture is stopped before exit, so the grab loop is cancelled before the
-            // context it reads is released.
+            // Live capture is stopped before exit, so the grab loop has ended before the context
+            // it reads is released.
             if (_isStarted) StopLiveAsync(ct).Wait();
             if (_context != IntPtr.Zero) FliSdk.exit(_context);
             _context = IntPtr.Zero;
@@ -226,10 +227,14 @@ namespace ChipViewer.UI.Services
                 State.IsLive = true;
                 OnPropertyChanged(nameof(State));
                 OnStateChanged?.Invoke();
+                // A loop still running from an earlier start is ended first.
+                _grabLoopCts?.Cancel();
+                _grabLoopTask?.Wait();
                 _grabLoopCts = new CancellationTokenSource();
                 // The loop reads _context on a worker thread. It sleeps between polls and is
                 // stopped only through this token source.
-                _ = Task.Run(() => GrabLoop(_grabLoopCts.Token));
+                var token = _grabLoopCts.Token;
+                _grabLoopTask = Task.Run(() => GrabLoop(token));
 
                 int fps = FliSdk.getFps(_context);
                 // The exposure shown is derived from frame rate as one frame period. For example,
@@ -250,8 +255,9 @@ namespace ChipViewer.UI.Services
             if (!_isInitialized) return Task.CompletedTask;
             _grabLoopCts?.Cancel();
             _grabLoopCts = null;
-            // Cancellation is only requested; the loop may still finish its current iteration
-            // while stop runs.
+            // Stop waits for the loop to finish its current iteration, so none of its SDK calls
+            // follows stop or a later exit.
+            _grabLoopTask?.Wait();
             FliSdk.stop(_context);
             _isStarted = false;
             State.IsLive = false;
@@ -280,14 +286,14 @@ namespace ChipViewer.UI.Services
                             FliSdk.getCurrentImageDimension(_context, ref w, ref h);
                             if (w > 0 && h > 0)
                             {
-                                Mat mat = new Mat(new OpenCvSharp.Size(w, h), MatType.CV_8UC1);
+                                using Mat mat = new Mat(new OpenCvSharp.Size(w, h), MatType.CV_8UC1);
                                 int size = w * h;
                                 byte[] data = new byte[size];
                                 Marshal.Copy(ptr, data, 0, size);
                                 Marshal.Copy(data, 0, mat.Data, size);
                                 // The pipeline receives its own clone, separate from the mat
-                                // filled here.
-                                Mat clone = mat.Clone();
+                                // filled here; both are released after the frame is processed.
+                                using Mat clone = mat.Clone();
                                 _pipeline.ProcessFrame(clone);
                                 temperatureReadCounter++;
                                 // Temperature is polled once every 10 processed frames rather than
@@ -369,6 +375,7 @@ namespace ChipViewer.UI.Services
             Marshal.Copy(ptr, data, 0, size);
             Marshal.Copy(data, 0, mat.Data, size);
             _pipeline.CaptureBrightfield(mat);
+            mat.Dispose();
             Console.WriteLine($"[CredCameraService] Background captured: {w}x{h}");
         }
 
