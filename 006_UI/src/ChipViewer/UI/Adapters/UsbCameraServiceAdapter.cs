@@ -189,8 +189,9 @@ namespace ChipViewer.UI.Adapters
                             }
                             
                             // The clone gives the UI thread its own copy, so the camera can
-                            // replace LatestMatFrame while the pipeline reads it.
-                            Mat frameClone = frame.Clone();
+                            // replace LatestMatFrame while the pipeline reads it. It is released
+                            // once the frame has been handled, as Invoke below waits for that.
+                            using Mat frameClone = frame.Clone();
                             
                             // With no Application or Dispatcher, as at shutdown, the frame is
                             // counted but not processed.

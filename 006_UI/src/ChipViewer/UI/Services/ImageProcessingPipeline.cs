@@ -89,18 +89,18 @@ public class ImageProcessingPipeline : INotifyPropertyChanged
             // Step 1: 统一为 8-bit 灰度（View 1 基础图像）
             Console.WriteLine($"[ImagePipeline] ProcessFrame: {sourceMat.Width}x{sourceMat.Height}, Channels={sourceMat.Channels()}, Depth={sourceMat.Type()}");
             Console.WriteLine("[ImagePipeline] Step 1: NormalizeToGray");
-            var gray = NormalizeToGray(sourceMat);
+            using var gray = NormalizeToGray(sourceMat);
             Console.WriteLine($"[ImagePipeline] Step 1 OK: gray={gray.Width}x{gray.Height}, Channels={gray.Channels()}");
 
             // Step 2: PseudoColor 伪彩映射（View 2）
             Console.WriteLine("[ImagePipeline] Step 2: ApplyColorMap");
-            var pseudocolor = new Mat();
+            using var pseudocolor = new Mat();
             Cv2.ApplyColorMap(gray, pseudocolor, ColormapTypes.Jet);
             Console.WriteLine($"[ImagePipeline] Step 2 OK: pseudocolor={pseudocolor.Width}x{pseudocolor.Height}, Channels={pseudocolor.Channels()}");
 
             // Step 3: 热点检测 → 轮廓 + 中心 (X, Y)
             Console.WriteLine("[ImagePipeline] Step 3: FindContours + Hotspots");
-            var binary = new Mat();
+            using var binary = new Mat();
             // Fixed cut at 220 of 255 on the normalized gray, so the threshold is relative to the
             // 8-bit scale whatever the source depth was.
             Cv2.Threshold(gray, binary, 220, 255, ThresholdTypes.Binary);
@@ -146,7 +146,7 @@ public class ImageProcessingPipeline : INotifyPropertyChanged
 
             // Step 4: Overlay 信号融合（View 3）
             Console.WriteLine("[ImagePipeline] Step 4: Overlay");
-            var overlay = new Mat();
+            using var overlay = new Mat();
             // Both the flag and the Mat are checked so a reset or a disposed background never
             // reaches the blend.
             if (_isBackgroundCaptured && _brightfieldBackground != null)
@@ -182,20 +182,20 @@ public class ImageProcessingPipeline : INotifyPropertyChanged
                 // have the live frame's dimensions and end up 8-bit 3-channel to match the Jet
                 // output; a mismatch throws and is swallowed by the catch, leaving every view at
                 // the previous frame.
-                Cv2.AddWeighted(brightfieldPreview, 0.7, pseudocolor, 0.3, 0, overlay);
-                brightfieldPreview.Dispose();
+                using (brightfieldPreview)
+                    Cv2.AddWeighted(brightfieldPreview, 0.7, pseudocolor, 0.3, 0, overlay);
             }
             else
             {
                 Console.WriteLine("[ImagePipeline] No background, cloning pseudocolor for Q3");
                 // Without a captured background Q3 shows the plain false-colour image.
-                overlay = pseudocolor.Clone();
+                pseudocolor.CopyTo(overlay);
             }
             Console.WriteLine($"[ImagePipeline] Step 4 OK: overlay={overlay.Width}x{overlay.Height}");
 
             // Step 5: CAD 设备物理位置图（View 4）—— 标注所有热点
             Console.WriteLine("[ImagePipeline] Step 5: CAD View");
-            var cad = GenerateCadView(sourceMat.Width, sourceMat.Height);
+            using var cad = GenerateCadView(sourceMat.Width, sourceMat.Height);
             if (Hotspots.Length > 0)
             {
                 // Must equal gridStep in GenerateCadView or the snapped marks drift off the drawn

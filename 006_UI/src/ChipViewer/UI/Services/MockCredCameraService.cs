@@ -156,7 +156,8 @@ namespace ChipViewer.UI.Services
             // loop exits at its next check of the token.
             _grabLoopCts?.Cancel();
             _grabLoopCts = new CancellationTokenSource();
-            _ = Task.Run(() => GrabLoop(_grabLoopCts.Token));
+            var token = _grabLoopCts.Token;
+            _ = Task.Run(() => GrabLoop(token));
             
             Console.WriteLine($"[MockCredCameraService] Started, FPS={DefaultFps}");
             return Task.CompletedTask;
