@@ -187,7 +187,7 @@ public class ImageProcessingPipeline : INotifyPropertyChanged
             }
             else
             {
-                Console.WriteLine("[ImagePipeline] No background, cloning pseudocolor for Q3");
+                Console.WriteLine("[ImagePipeline] No background, copying pseudocolor for Q3");
                 // Without a captured background Q3 shows the plain false-colour image.
                 pseudocolor.CopyTo(overlay);
             }
