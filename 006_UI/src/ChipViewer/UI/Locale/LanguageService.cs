@@ -406,6 +406,7 @@ namespace ChipViewer.UI.Locale
                 ["StatusBar.Ready"] = "Ready",
                 // Device manager
                 ["DevMgr.Header"] = "Device Manager",
+                ["DevMgr.Title"] = "Device Manager",
                 ["DevMgr.Scan"] = "Scan Devices",
                 ["DevMgr.Add"] = "Add",
                 ["DevMgr.Remove"] = "Remove",

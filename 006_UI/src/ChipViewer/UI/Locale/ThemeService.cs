@@ -131,9 +131,10 @@ namespace ChipViewer.UI.Locale
                     var baseDir = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Themes", $"{themeKey}.xaml");
                     if (System.IO.File.Exists(baseDir))
                     {
-                        // The FileStream is never disposed here, so the file handle stays open
-                        // until the stream is finalized.
-                        themeDict = (ResourceDictionary)System.Windows.Markup.XamlReader.Load(new System.IO.FileStream(baseDir, System.IO.FileMode.Open));
+                        // Opened for reading only, so a read-only install folder still loads, and
+                        // disposed once the dictionary is read, so the file is not left locked.
+                        using var themeFile = System.IO.File.OpenRead(baseDir);
+                        themeDict = (ResourceDictionary)System.Windows.Markup.XamlReader.Load(themeFile);
                         System.Console.WriteLine($"[ThemeService] Loaded from file: {baseDir}");
                     }
                     else
