@@ -134,7 +134,7 @@ public partial class DeviceManagerViewModel : ObservableObject
                 Console.WriteLine($"[DeviceManagerViewModel] 连接设备: {device.DeviceName} (COM:{device.PortName}, 波特率:{device.BaudRate}, 地址:{device.Address})");
                 // Only a DC device backed by ModbusDcService opens a real serial port. Every other
                 // device type, or a DC device without that service, just has its status flipped to
-                // Connected with no I/O.
+                // Connected with no I/O; a camera needs its service in the camera panel for that.
                 if (device.DeviceType == DeviceType.DcPower && _dcService is ModbusDcService modbusDc)
                 {
                     // 如果当前已连接，先断开
@@ -198,6 +198,10 @@ public partial class DeviceManagerViewModel : ObservableObject
                 }
                 else
                 {
+                    // A USB camera added offline or a network camera has no service in the camera
+                    // panel, so nothing is connected and it stays as it is.
+                    if (device.DeviceType == DeviceType.Camera && !_cameraViewModel.AvailableCameras.Any(c => c.DeviceId == device.DeviceId))
+                        return;
                     device.Status = DeviceStatus.Online;
                     device.IsHeartbeatActive = true;
                 }
@@ -848,8 +852,8 @@ public partial class DeviceManagerViewModel : ObservableObject
             if (device.Status != DeviceStatus.Online)
             {
                 Console.WriteLine($"[DeviceManagerViewModel] 连接设备: {device.DeviceName}");
-                // For devices without a Modbus backend, toggling only marks them Connected, so
-                // "connect all" reports success without touching hardware.
+                // For devices without a Modbus backend, toggling only marks them Connected (cameras
+                // only when the camera panel holds their service), without touching hardware.
                 await ToggleDeviceConnection(device);
             }
         }
@@ -884,7 +888,8 @@ public partial class DeviceManagerViewModel : ObservableObject
     [RelayCommand]
     public async Task AddComPortDevice(ComPortInfo? port)
     {
-        if (port == null) return;
+        // A port already in the managed list is not added a second time.
+        if (port == null || _deviceManager.ManagedDevices.Any(d => d.DeviceId == "DC_" + port.PortName)) return;
 
         Console.WriteLine($"[DeviceManagerViewModel] 添加 COM 端口设备: {port.PortName}");
 
