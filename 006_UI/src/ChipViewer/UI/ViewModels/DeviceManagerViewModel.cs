@@ -904,20 +904,19 @@ public partial class DeviceManagerViewModel : ObservableObject
                 if (modbusDc.IsConnected)
                     await modbusDc.DisconnectAsync();
 
-                // This path also forces slave address 1 at 9600 baud for the connection, while the
-                // managed row records the scanned BaudRate and Address.
-                modbusDc.Configure(port.PortName, 1, 9600);
+                // Connects with the port's BaudRate and Address, the values the managed row records.
+                modbusDc.Configure(port.PortName, port.Address, port.BaudRate);
                 Console.WriteLine($"[DeviceManagerViewModel] 已配置 DC 服务使用端口: {port.PortName}");
                 try
                 {
                     await modbusDc.ConnectAsync();
-                    // If ConnectAsync returns without throwing, the device is recorded as
-                    // Connected without checking IsConnected.
-                    connected = true;
-                    Console.WriteLine($"[DeviceManagerViewModel] COM 端口连接成功: {port.PortName}");
+                    // ConnectAsync can return without throwing and still leave the service
+                    // unconnected, so IsConnected is checked, as ToggleDeviceConnection does.
+                    connected = modbusDc.IsConnected;
+                    Console.WriteLine($"[DeviceManagerViewModel] COM 端口连接{(connected ? "成功" : "失败")}: {port.PortName}");
 
                     // 同步 DcViewModel 状态, as ToggleDeviceConnection does
-                    if (FindDcViewModel() is DcViewModel dcVm)
+                    if (connected && FindDcViewModel() is DcViewModel dcVm)
                     {
                         dcVm.IsConnected = true;
                         dcVm.DeviceName = port.DeviceName;
