@@ -131,9 +131,9 @@ namespace ChipViewer.UI.Locale
                     var baseDir = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Themes", $"{themeKey}.xaml");
                     if (System.IO.File.Exists(baseDir))
                     {
-                        // Opened for reading only, so a read-only install folder still loads, and
-                        // disposed once the dictionary is read, so the file is not left locked.
-                        using var themeFile = System.IO.File.OpenRead(baseDir);
+                        // The stream is disposed once the dictionary is read, so the file is not
+                        // left locked.
+                        using var themeFile = new System.IO.FileStream(baseDir, System.IO.FileMode.Open);
                         themeDict = (ResourceDictionary)System.Windows.Markup.XamlReader.Load(themeFile);
                         System.Console.WriteLine($"[ThemeService] Loaded from file: {baseDir}");
                     }
