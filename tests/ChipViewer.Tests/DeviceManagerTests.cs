@@ -24,6 +24,16 @@ public class DeviceManagerTests
     }
 
     [Fact]
+    public async Task CameraScan_ReplacesWhatAnEarlierScanListed()
+    {
+        var dm = NewManager();
+        // Listed by an earlier camera scan; this camera is gone now.
+        dm.DiscoveredDevices.Add(new DeviceInfo { DeviceName = "USB Cam", DeviceType = DeviceType.Camera, ConnectionInfo = "Index 0", Protocol = "OpenCvSharp/DSHOW", VideoCaptureIndex = 0 });
+        await dm.ScanUsbCamerasAsync();
+        Assert.Empty(dm.DiscoveredDevices);
+    }
+
+    [Fact]
     public async Task AddDevice_ConnectsAndListsMockDevices_IgnoresSecondAdd_RefusesOthers()
     {
         var dm = NewManager();

@@ -30,7 +30,15 @@ namespace ChipViewer.Infrastructure.Services
             // The heartbeat starts as soon as the service is built, with a 1000 ms interval.
             // Devices are pinged as soon as they are registered.
             _heartbeatMonitor = new HeartbeatMonitor(1000);
-            _heartbeatMonitor.OnDeviceStatusChanged += OnHeartbeatStatusChanged;
+            // Beats run on a timer thread. Their status changes are posted to the context the
+            // service was built on (the UI thread in the program, which also changes
+            // ManagedDevices); without one, they are handled on the timer thread.
+            var context = SynchronizationContext.Current;
+            _heartbeatMonitor.OnDeviceStatusChanged += (deviceId, newStatus) =>
+            {
+                if (context == null) OnHeartbeatStatusChanged(deviceId, newStatus);
+                else context.Post(_ => OnHeartbeatStatusChanged(deviceId, newStatus), null);
+            };
             _heartbeatMonitor.Start();
         }
 
@@ -65,13 +73,12 @@ namespace ChipViewer.Infrastructure.Services
                 if (usb.IsCamera)
                 {
                     var videoIndices = _usbScanner.DetectVideoCaptureIndices();
-                    // The loop always takes the first entry of the detected indices, because
-                    // videoInfo is empty on the first pass. This means every camera found in one
-                    // scan gets the same capture index. With two cameras and indices {0, 1}, both
-                    // become "Index 0".
+                    // Each camera takes the capture index the scanner paired it with, so two
+                    // cameras with indices {0, 1} become "Index 0" and "Index 1". A camera the
+                    // scanner left unpaired, or whose index no longer opens, keeps -1.
                     foreach (var kvp in videoIndices)
                     {
-                        if (string.IsNullOrEmpty(videoInfo))
+                        if (kvp.Key == usb.VideoCaptureIndex)
                         {
                             videoIndex = kvp.Key;
                             videoInfo = kvp.Value;
@@ -122,8 +129,9 @@ namespace ChipViewer.Infrastructure.Services
 
         public async Task ScanUsbCamerasAsync(CancellationToken ct = default)
         {
-            // Only UsbDevices is cleared here. DiscoveredDevices keeps the entries from earlier
-            // scans, so running this scan twice adds each camera a second time.
+            // Both lists are cleared, as in ScanDevicesAsync, so running this scan twice does not
+            // add each camera a second time.
+            DiscoveredDevices.Clear();
             UsbDevices.Clear();
 
             Console.WriteLine("[DeviceManager] 扫描 USB 摄像头...");
@@ -136,11 +144,11 @@ namespace ChipViewer.Infrastructure.Services
                 var videoIndex = -1;
                 var videoInfo = string.Empty;
 
-                // As in ScanDevicesAsync, each camera takes the first detected index. The index
-                // list is read once before the loop, so all cameras share the same entry.
+                // As in ScanDevicesAsync, each camera takes the index the scanner paired it with,
+                // looked up in the index list read once before the loop.
                 foreach (var kvp in videoIndices)
                 {
-                    if (string.IsNullOrEmpty(videoInfo))
+                    if (kvp.Key == camera.VideoCaptureIndex)
                     {
                         videoIndex = kvp.Key;
                         videoInfo = kvp.Value;
@@ -443,14 +451,15 @@ namespace ChipViewer.Infrastructure.Services
                 {
                     WriteIndented = true
                 });
-                // WriteAllText replaces the whole file. Errors are only logged, so a failed save
-                // leaves the caller thinking it worked.
+                // WriteAllText replaces the whole file. Errors are logged and passed on to the
+                // caller, so a failed save is not taken for a saved one.
                 File.WriteAllText(_configPath, json);
                 Console.WriteLine($"[DevicePersistence] 已保存配置: {config.Devices.Count} 个设备");
             }
             catch (Exception ex)
             {
                 Console.WriteLine($"[DevicePersistence] 保存失败: {ex.Message}");
+                throw;
             }
         }
 
@@ -592,10 +601,11 @@ namespace ChipViewer.Infrastructure.Services
                         {
                             // Once a device is in Error, a failed ping keeps it in Error. Only a
                             // device that is not in Error becomes Offline here. That Offline state
-                            // is then reported on every beat while the ping keeps failing, not
-                            // just on the first change.
+                            // is reported once, on the beat that changes it, not on every beat
+                            // while the ping keeps failing.
+                            var previousStatus = device.Status;
                             device.Status = device.Status == DeviceStatus.Error ? DeviceStatus.Error : DeviceStatus.Offline;
-                            if (device.Status == DeviceStatus.Offline)
+                            if (device.Status != previousStatus)
                             {
                                 OnDeviceStatusChanged?.Invoke(device.DeviceId, DeviceStatus.Offline);
                                 Console.WriteLine($"[Heartbeat] ⚠️ 设备离线: {device.DeviceId}");
