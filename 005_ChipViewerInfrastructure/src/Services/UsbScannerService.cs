@@ -96,9 +96,10 @@ namespace ChipViewer.Infrastructure.Services
 
             foreach (var (index, description) in videoCaptureIndices)
             {
-                // Indices are given to unmatched cameras in list order, so the pairing assumes WMI
-                // order matches index order; no name or ID is compared.
-                var matchedCamera = devices.FirstOrDefault(d => d.IsCamera && d.VideoCaptureIndex < 0);
+                // Indices are given to unmatched cameras of the Image or Camera device class in list
+                // order, so the pairing assumes WMI order matches index order; no name or ID is
+                // compared. Devices listed only for a camera-like name get no index.
+                var matchedCamera = devices.FirstOrDefault(d => d.IsCamera && d.ClassName == "Image/Camera" && d.VideoCaptureIndex < 0);
                 if (matchedCamera != null)
                 {
                     matchedCamera.VideoCaptureIndex = index;
@@ -182,7 +183,7 @@ namespace ChipViewer.Infrastructure.Services
             try
             {
                 // 查询 Win32_PnPEntity 获取相机友好名称
-                var searcher = new ManagementObjectSearcher(@"
+                using var searcher = new ManagementObjectSearcher(@"
                     SELECT Name, DeviceID, ClassGuid, Manufacturer, Status, PNPDeviceID
                     FROM Win32_PnPEntity 
                     WHERE (ClassGuid = '{6bdd1fc6-810f-11d0-bec7-08002be2092f}' 
@@ -192,7 +193,7 @@ namespace ChipViewer.Infrastructure.Services
                            OR Name LIKE '%sony%' OR Name LIKE '%logitech%')
                 ");
 
-                var results = searcher.Get();
+                using var results = searcher.Get();
 
                 foreach (var obj in results)
                 {
@@ -205,6 +206,7 @@ namespace ChipViewer.Infrastructure.Services
                         string manufacturer = GetWmiProperty(obj, "Manufacturer")?.Trim() ?? string.Empty;
                         string status = GetWmiProperty(obj, "Status")?.Trim() ?? "Unknown";
                         string pnpDeviceId = GetWmiProperty(obj, "PNPDeviceID")?.Trim() ?? string.Empty;
+                        string classGuid = GetWmiProperty(obj, "ClassGuid")?.Trim() ?? string.Empty;
 
                         // Entries with no name are skipped since they cannot be shown.
                         if (string.IsNullOrEmpty(name))
@@ -217,7 +219,10 @@ namespace ChipViewer.Infrastructure.Services
                             Description = manufacturer,
                             ConnectionStatus = status,
                             IsCamera = true,
-                            ClassName = "Image/Camera",
+                            // Entries matched by name alone may be other devices (a mouse, a
+                            // headset), so only the two imaging classes are named Image/Camera.
+                            ClassName = classGuid.Equals("{6bdd1fc6-810f-11d0-bec7-08002be2092f}", StringComparison.OrdinalIgnoreCase)
+                                || classGuid.Equals("{ca3e7ab9-b4c3-4ae6-8201-5c49d0146a46}", StringComparison.OrdinalIgnoreCase) ? "Image/Camera" : "PnP",
                             VideoCaptureIndex = -1
                         };
 
@@ -226,6 +231,7 @@ namespace ChipViewer.Infrastructure.Services
                         Console.WriteLine($"[UsbScanner] WMI 发现摄像头: {name} (PNP: {pnpDeviceId})");
                     }
                     catch { }
+                    finally { obj.Dispose(); }
                 }
             }
             catch (Exception ex)
@@ -246,12 +252,12 @@ namespace ChipViewer.Infrastructure.Services
             try
             {
                 // 使用 Win32_USBHub 替代 Win32_USBDevice
-                var searcher = new ManagementObjectSearcher(@"
+                using var searcher = new ManagementObjectSearcher(@"
                     SELECT DeviceID, Name, Manufacturer, Description, Status
                     FROM Win32_USBHub
                 ");
 
-                var results = searcher.Get();
+                using var results = searcher.Get();
 
                 foreach (var obj in results)
                 {
@@ -283,6 +289,7 @@ namespace ChipViewer.Infrastructure.Services
                         devices.Add(device);
                     }
                     catch { }
+                    finally { obj.Dispose(); }
                 }
             }
             catch (Exception ex)
