@@ -103,8 +103,9 @@ public class ComPortScannerService
                 };
             }
 
-            // Fallback for adapters with no Win32_SerialPort entry. It matches by the port name
-            // appearing in the caption or name, so "COM1" also matches "COM10".
+            // Fallback for adapters with no Win32_SerialPort entry. It matches by the port name in
+            // parentheses in the caption or name, as in "USB-SERIAL CH340 (COM1)", so "COM1" does
+            // not match "(COM10)".
             using var pnpSearcher = new ManagementObjectSearcher(
                 "SELECT * FROM Win32_PnPEntity WHERE Caption LIKE '%Serial%' OR Caption LIKE '%COM%' OR Caption LIKE '%485%'");
             
@@ -113,7 +114,7 @@ public class ComPortScannerService
                 var caption = device["Caption"]?.ToString() ?? "";
                 var name = device["Name"]?.ToString() ?? "";
                 
-                if (caption.Contains(portName) || name.Contains(portName))
+                if (caption.Contains($"({portName})") || name.Contains($"({portName})"))
                 {
                     return new PortDeviceDetail
                     {
