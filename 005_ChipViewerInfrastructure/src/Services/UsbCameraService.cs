@@ -51,12 +51,18 @@ namespace ChipViewer.Infrastructure.Services
             try
             {
                 // Releases any earlier capture first, so a second connect switches cameras instead
-                // of holding two handles on the device.
+                // of holding two handles on the device. A running live loop is stopped before the
+                // capture it reads is released, and started again on the new capture below. The
+                // earlier camera's last frame is dropped, so the new camera's frames go into a new
+                // Mat instead of resizing one a reader may be copying.
+                var wasLive = _loopCts != null;
+                if (wasLive) StopLiveAsync(ct);
                 if (_capture != null)
                 {
                     _capture.Release();
                     _capture.Dispose();
                     _capture = null;
+                    LatestMatFrame = null;
                 }
 
                 // DirectShow is tried first and the default backend only if that fails; the
@@ -106,6 +112,7 @@ namespace ChipViewer.Infrastructure.Services
                 _state.FrameRate = (int)fps;
                 
                 OnStateChanged?.Invoke();
+                if (wasLive) StartLiveAsync(ct);
                 return Task.CompletedTask;
             }
             catch (Exception ex)
@@ -152,12 +159,13 @@ namespace ChipViewer.Infrastructure.Services
                 return Task.CompletedTask;
             }
 
-            // Cancels any running loop before starting another, so at most one loop is ever
-            // signalled to run; the old task is not waited for.
+            // Cancels any running loop and waits for it, up to 1 s as in StopLiveAsync, before
+            // starting another, so at most one loop reads the capture.
             if (_loopCts != null)
             {
                 _loopCts.Cancel();
                 _loopCts.Dispose();
+                _captureLoop?.Wait(1000);
             }
 
             _loopCts = new CancellationTokenSource();
@@ -245,8 +253,8 @@ namespace ChipViewer.Infrastructure.Services
 
         /// <summary>
         /// Returns a 3-channel BGR copy, or null when there is no capture, the read fails or the
-        /// frame is empty. The result is also stored in LatestMatFrame, so the caller and that
-        /// property share one Mat.
+        /// frame is empty. The copy is made into LatestMatFrame, so the caller and that property
+        /// share one Mat, whose pixels the next frame overwrites.
         /// </summary>
         public Mat? CaptureFrame()
         {
@@ -256,8 +264,9 @@ namespace ChipViewer.Infrastructure.Services
             var mat = new Mat();
             try
             {
-                // The temporary mat is freed in finally; each branch below clones so the stored
-                // frame outlives it.
+                // The temporary mat is freed in finally; each branch below copies into the stored
+                // frame so it outlives it. The stored frame's buffer is reused from frame to frame,
+                // so live preview does not leave a native buffer per frame to the finalizer.
                 if (!_capture.Read(mat))
                     return null;
 
@@ -270,18 +279,18 @@ namespace ChipViewer.Infrastructure.Services
                     using var gray = new Mat();
                     Cv2.CvtColor(mat, gray, ColorConversionCodes.GRAY2BGR, 0);
                     // Gray input is widened to 3 channels so consumers always get the same layout.
-                    LatestMatFrame = gray.Clone(); // 兼容之前的 3 通道解析模式
+                    gray.CopyTo(LatestMatFrame ??= new Mat()); // 兼容之前的 3 通道解析模式
                 }
                 else if (mat.Channels() == 3)
                 {
                     // 假设 DirectShow 返回的是 Bayer 转出来的彩图或者真是彩图
-                    LatestMatFrame = mat.Clone();
+                    mat.CopyTo(LatestMatFrame ??= new Mat());
                 }
                 else if (mat.Channels() == 4)
                 {
                     using var bgr = new Mat();
                     Cv2.CvtColor(mat, bgr, ColorConversionCodes.BGRA2BGR, 0);
-                    LatestMatFrame = bgr.Clone();
+                    bgr.CopyTo(LatestMatFrame ??= new Mat());
                 }
 
                 // For any channel count other than 1, 3 or 4, the previous frame is returned

@@ -189,7 +189,8 @@ namespace ChipViewer.UI.Adapters
                             }
                             
                             // The clone gives the UI thread its own copy, so the camera can
-                            // replace LatestMatFrame while the pipeline reads it.
+                            // write the next frame into LatestMatFrame while the pipeline reads
+                            // it. The copy is freed once the pipeline is done with it.
                             Mat frameClone = frame.Clone();
                             
                             // With no Application or Dispatcher, as at shutdown, the frame is
@@ -220,6 +221,7 @@ namespace ChipViewer.UI.Adapters
                                     }
                                 }, System.Windows.Threading.DispatcherPriority.Background);
                             }
+                            frameClone.Dispose();
                         }
                         catch (Exception ex)
                         {
