@@ -189,7 +189,8 @@ namespace ChipViewer.UI.Adapters
                             }
                             
                             // The clone gives the UI thread its own copy, so the camera can
-                            // replace LatestMatFrame while the pipeline reads it. It is released
+                            // write the next frame into LatestMatFrame while the pipeline reads
+                            // it. It is released
                             // once the frame has been handled, as Invoke below waits for that.
                             using Mat frameClone = frame.Clone();
                             
