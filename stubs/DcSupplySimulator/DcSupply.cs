@@ -4,7 +4,7 @@ using System.IO.Ports;
 
 namespace DcSupplySimulator;
 
-/// <summary>The supply model served: the two drivers give 0x001B (and 0x0022) different meanings.</summary>
+/// <summary>The supply model served: the two drivers use different register maps.</summary>
 public enum SupplyModel { ModbusDc, BrDc }
 
 public class DcSupply
@@ -23,10 +23,10 @@ public class DcSupply
     {
         _model = model;
         // ModbusDcService: remote 0x00, V set 0x01, A set 0x03, output 0x05, V out 0x06, A out 0x08,
-        // CV/CC 0x0A, and the mode it reads at 0x1B. BrDcModbusService: V set 0x01, A set 0x03,
-        // output control 0x1B, V read 0x1D, A read 0x1F, output status 0x21, mode switch 0x22.
+        // CV/CC 0x0A. BrDcModbusService: V set 0x01, A set 0x03, output control 0x1B, V read 0x1D,
+        // A read 0x1F, output status 0x21, mode switch 0x22.
         int[] held = model == SupplyModel.ModbusDc
-            ? [0x00, 0x01, 0x02, 0x03, 0x04, 0x05, 0x06, 0x07, 0x08, 0x09, 0x0A, 0x1B]
+            ? [0x00, 0x01, 0x02, 0x03, 0x04, 0x05, 0x06, 0x07, 0x08, 0x09, 0x0A]
             : [0x01, 0x02, 0x03, 0x04, 0x1B, 0x1D, 0x1E, 0x1F, 0x20, 0x21, 0x22];
         foreach (var a in held) Registers[a] = 0;
         (_remoteReg, _outputReg) = model == SupplyModel.ModbusDc ? (0x00, 0x05) : (0x22, 0x1B);
@@ -96,7 +96,6 @@ public class DcSupply
             SetFloat(0x06, vOut);
             SetFloat(0x08, aOut);
             Registers[0x0A] = (ushort)(cc ? 1 : 0);
-            Registers[0x1B] = (ushort)(cc ? 0x0100 : 0); // ModbusDcService takes the high byte as the mode
         }
         else
         {

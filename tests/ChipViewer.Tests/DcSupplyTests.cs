@@ -65,7 +65,8 @@ public class DcSupplyTests
         await vm.Connect();
         Assert.True(vm.IsConnected);
         Assert.True(supply.Remote);
-        Assert.Equal((5.0, 1.0), (ch.ActualVoltage, ch.ActualCurrent));
+        // The output is off, so nothing is measured; the setpoints are read back.
+        Assert.Equal((0.0, 0.0), (ch.ActualVoltage, ch.ActualCurrent));
         Assert.Equal((5.0, 1.0), (ch.Voltage, ch.Current));
 
         ch.Voltage = 12;
@@ -76,8 +77,8 @@ public class DcSupplyTests
         await vm.TogglePower(true);
         Assert.Equal(1, supply.Registers[0x05]);
         await vm.ExecuteCommand();
-        // 12 V into the 10 ohm load asks 1.2 A, over the 0.5 A limit.
-        Assert.Equal(("CC", 12.0), (ch.Status, ch.ActualVoltage));
+        // 12 V into the 10 ohm load asks 1.2 A, over the 0.5 A limit, so the output holds 0.5 A at 5 V.
+        Assert.Equal(("CC", 5.0, 0.5), (ch.Status, ch.ActualVoltage, ch.ActualCurrent));
 
         await vm.TogglePower(false);
         Assert.Equal(0, supply.Registers[0x05]);
@@ -120,6 +121,8 @@ public class DcSupplyTests
     {
         using var line = new SupplyLine(SupplyModel.ModbusDc);
         line.Supply!.SetFloat(0x01, 5);
+        line.Supply.SetFloat(0x03, 1);
+        line.Supply.Registers[0x05] = 1; // output on: the connect reads 5 V measured
         var dc = await ConnectedModbusDc(line);
         line.Dispose(); // the cable is pulled
 

@@ -184,8 +184,12 @@ namespace ChipViewer.Infrastructure.Modbus
                 // 连接成功后立即读取一次状态, 刷新显示
                 try
                 {
-                    // Reads back the current state right away so the channel shows real values
+                    // Reads back the setpoints (V set and A set, four registers, each float high
+                    // word first) and the current state right away so the channel shows real values
                     // after connecting.
+                    var set = await ReadRegistersAsync(REG_V_SET, 4, 0x03, ct);
+                    _channel1.Voltage = System.Buffers.Binary.BinaryPrimitives.ReadSingleBigEndian(set);
+                    _channel1.Current = System.Buffers.Binary.BinaryPrimitives.ReadSingleBigEndian(set.AsSpan(4));
                     await ExecuteCommandAsync(ct);
                 }
                 catch (Exception ex)
@@ -216,9 +220,15 @@ namespace ChipViewer.Infrastructure.Modbus
                 if (_powerOn) await TogglePowerAsync(false, ct);
                 if (_isConnected && _serialPort != null)
                     await WriteRegisterAsync(REG_REMOTE_MODE, 0x0000, ct);
-
-                // This cleanup runs only if the writes above succeed. If one throws, the port
-                // stays open and the flags stay set.
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine($"[ModbusDC] 断开失败: {ex.Message}");
+            }
+            finally
+            {
+                // This cleanup runs even if a write above fails, so the port is released and the
+                // flags are cleared.
                 _serialPort?.Close();
                 _serialPort?.Dispose();
                 _serialPort = null;
@@ -227,10 +237,6 @@ namespace ChipViewer.Infrastructure.Modbus
                 _channel1.IsConnected = false;
                 _channel1.IsRunning = false;
                 _channel1.Status = "已断开";
-            }
-            catch (Exception ex)
-            {
-                Console.WriteLine($"[ModbusDC] 断开失败: {ex.Message}");
             }
         }
 
@@ -309,31 +315,28 @@ namespace ChipViewer.Infrastructure.Modbus
             string mode = "STANDBY";
             try
             {
-                // Reads only the high register of the two-register float and pads the low word
-                // with zeros. This keeps sign, exponent and the top 7 mantissa bits. For example,
+                // Reads the measured output, a two-register float, high word first. For example,
                 // 41 40 00 00 decodes as 12.0.
-                var vHigh = await ReadRegistersAsync(REG_V_SET, 1, 0x03, ct);
-                var vBytes = new byte[] { vHigh[0], vHigh[1], 0x00, 0x00 };
+                var vBytes = await ReadRegistersAsync(REG_V_OUT, 2, 0x03, ct);
                 var vCopy = (byte[])vBytes.Clone();
                 if (BitConverter.IsLittleEndian) Array.Reverse(vCopy);
                 v = BitConverter.ToSingle(vCopy, 0);
-                Console.WriteLine($"[ModbusDC] 电压曲线: {v:F2}V (从 SET 寄存器 0x{REG_V_SET:X4} 读取)");
+                Console.WriteLine($"[ModbusDC] 电压曲线: {v:F2}V (从输出寄存器 0x{REG_V_OUT:X4} 读取)");
 
-                var aHigh = await ReadRegistersAsync(REG_A_SET, 1, 0x03, ct);
-                var aBytes = new byte[] { aHigh[0], aHigh[1], 0x00, 0x00 };
+                var aBytes = await ReadRegistersAsync(REG_A_OUT, 2, 0x03, ct);
                 var aCopy = (byte[])aBytes.Clone();
                 if (BitConverter.IsLittleEndian) Array.Reverse(aCopy);
                 a = BitConverter.ToSingle(aCopy, 0);
-                Console.WriteLine($"[ModbusDC] 电流曲线: {a:F2}A (从 SET 寄存器 0x{REG_A_SET:X4} 读取)");
+                Console.WriteLine($"[ModbusDC] 电流曲线: {a:F2}A (从输出寄存器 0x{REG_A_OUT:X4} 读取)");
 
                 // 读取CV/CC模式
                 try
                 {
-                    // The mode is read from register 0x001B, not from REG_CVCC. A first data byte
-                    // of 0x01 is taken as CC and anything else as CV.
-                    var cvTask = ReadRegistersAsync(0x001B, 1, 0x03, ct);
+                    // The mode is read from REG_CVCC. A value of 1 is taken as CC and anything else
+                    // as CV.
+                    var cvTask = ReadRegisterAsync(REG_CVCC, 0x03, ct);
                     var cvcc = await cvTask;
-                    mode = cvcc[0] == 0x01 ? "CC" : "CV";
+                    mode = cvcc == 0x0001 ? "CC" : "CV";
                 }
                 catch
                 {
@@ -475,11 +478,12 @@ namespace ChipViewer.Infrastructure.Modbus
                     {
                         int read = _serialPort.Read(response, total, _serialPort.BytesToRead);
                         total += read;
-                        if (total >= 8) break; // 完整响应, 立即退出
+                        // A 5-byte exception reply (0x86) ends the wait as well.
+                        if (total >= (response[1] == 0x86 ? 5 : 8)) break; // 完整响应, 立即退出
                     }
                     await Task.Delay(10, ct);
                 }
-                if (total < 8) throw new TimeoutException("Modbus 写寄存器超时");
+                if (total < (response[1] == 0x86 ? 5 : 8)) throw new TimeoutException("Modbus 写寄存器超时");
                 var respBytes = response[..total];
                 // 0x86 is the exception form of function 06.
                 if (respBytes[1] == 0x86) throw new Exception($"Modbus 写异常: 异常码 {respBytes[2]}");
@@ -525,14 +529,14 @@ namespace ChipViewer.Infrastructure.Modbus
                     {
                         int read = _serialPort.Read(response, total, _serialPort.BytesToRead);
                         total += read;
-                        // A normal function-16 reply is 8 bytes. An exception reply is only 5 bytes,
-                        // so it ends the wait as a timeout instead.
-                        if (total >= 8) break;
+                        // A normal function-16 reply is 8 bytes. An exception reply (0x90) is only 5
+                        // bytes and ends the wait as well.
+                        if (total >= (response[1] == 0x90 ? 5 : 8)) break;
                     }
                     await Task.Delay(10, ct);
                 }
             
-                if (total >= 8)
+                if (total >= (response[1] == 0x90 ? 5 : 8))
                 {
                     var respBytes = response[..total];
                     Console.WriteLine($"[ModbusDC] 收到响应: {BitConverter.ToString(respBytes)}");

@@ -64,12 +64,10 @@ public partial class DcViewModel : ObservableObject
             // 连接成功后读取设定值
             try
             {
-                // Reads the device's present values so the editable setpoints start from what the
-                // supply reports; this needs at least one channel after connecting.
+                // Reads the device's present values; ModbusDcService's connect has already read the
+                // editable setpoints back. This needs at least one channel after connecting.
                 await _dcService.ExecuteCommandAsync();
                 var ch = _dcService.Channels[0];
-                ch.Voltage = ch.ActualVoltage;
-                ch.Current = ch.ActualCurrent;
                 Console.WriteLine($"[DcViewModel] 连接成功，读取设定值: V={ch.Voltage:F2}V, I={ch.Current:F4}A");
             }
             catch (Exception ex)

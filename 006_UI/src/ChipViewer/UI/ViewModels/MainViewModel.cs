@@ -281,12 +281,10 @@ public partial class MainViewModel : ObservableObject
                                 try
                                 {
                                     // The read is in its own try so a failed readback still leaves
-                                    // the device marked connected; on success the set values are
-                                    // copied from the measured channel 0 readings.
+                                    // the device marked connected; the set values were read back by
+                                    // ConnectAsync.
                                     await modbusDc.ExecuteCommandAsync();
                                     var ch = modbusDc.Channels[0];
-                                    ch.Voltage = ch.ActualVoltage;  // 同步设定值
-                                    ch.Current = ch.ActualCurrent;
                                     System.Console.WriteLine($"[MainViewModel] 读取设定值: V={ch.Voltage:F2}V, I={ch.Current:F4}A");
                                 }
                                 catch (Exception ex)
