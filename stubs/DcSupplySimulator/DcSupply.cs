@@ -24,7 +24,7 @@ public class DcSupply
         _model = model;
         // ModbusDcService: remote 0x00, V set 0x01, A set 0x03, output 0x05, V out 0x06, A out 0x08,
         // CV/CC 0x0A. BrDcModbusService: V set 0x01, A set 0x03, output control 0x1B, V read 0x1D,
-        // A read 0x1F, output status 0x21, mode switch 0x22.
+        // A read 0x1F, output status 0x21, mode switch (remote/local) 0x22.
         int[] held = model == SupplyModel.ModbusDc
             ? [0x00, 0x01, 0x02, 0x03, 0x04, 0x05, 0x06, 0x07, 0x08, 0x09, 0x0A]
             : [0x01, 0x02, 0x03, 0x04, 0x1B, 0x1D, 0x1E, 0x1F, 0x20, 0x21, 0x22];
@@ -55,7 +55,12 @@ public class DcSupply
             if (frame.Count < 8 || frame[1] == 0x10 && frame.Count < 9 + frame[6]) continue;
             var reply = Answer(frame.ToArray());
             frame.Clear();
-            if (reply != null) port.Write(reply, 0, reply.Length);
+            // The line carries a reply a byte at a time, so the driver sees it arrive in pieces.
+            foreach (var b in reply ?? [])
+            {
+                port.Write([b], 0, 1);
+                Thread.Sleep(1);
+            }
         }
     }
 
@@ -102,7 +107,6 @@ public class DcSupply
             SetFloat(0x1D, vOut);
             SetFloat(0x1F, aOut);
             Registers[0x21] = (ushort)(on ? 1 : 0);
-            Registers[0x22] = (ushort)(cc ? 1 : 0); // read back as the CV/CC mode, written as remote/local
         }
     }
 

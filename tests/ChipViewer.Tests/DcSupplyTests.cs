@@ -13,7 +13,9 @@ public class DcSupplyTests
     private sealed class SupplyLine : IDisposable
     {
         private readonly Process _socat;
-        private readonly CancellationTokenSource _stop = new();
+        private CancellationTokenSource _stop = new();
+        private SerialPort? _port;
+        private Task _serving = Task.CompletedTask;
         private readonly string _dir = Directory.CreateTempSubdirectory("dc").FullName;
         public string PortPath { get; }
         public DcSupply? Supply { get; }
@@ -27,15 +29,31 @@ public class DcSupplyTests
             while (!(File.Exists(PortPath) && File.Exists(far)) && sw.ElapsedMilliseconds < 5000) Thread.Sleep(20);
             if (model is not { } m) return;
             Supply = new DcSupply(m);
-            var port = new SerialPort(far);
-            port.Open();
+            _port = new SerialPort(far);
+            _port.Open();
+            SwitchOn();
+        }
+
+        /// <summary>The supply stops answering, as when it is switched off; it keeps its registers.</summary>
+        public void SwitchOff()
+        {
+            _stop.Cancel();
+            _serving.Wait();
+        }
+
+        public void SwitchOn()
+        {
+            _stop = new();
+            _port!.DiscardInBuffer(); // what was sent while it was off went unheard
+            var token = _stop.Token;
             // A thread of its own: a busy thread pool must not keep the supply from answering.
-            Task.Factory.StartNew(() => { using (port) Supply.Serve(port, _stop.Token); }, TaskCreationOptions.LongRunning);
+            _serving = Task.Factory.StartNew(() => Supply!.Serve(_port, token), TaskCreationOptions.LongRunning);
         }
 
         public void Dispose()
         {
             _stop.Cancel();
+            _serving.ContinueWith(_ => _port?.Dispose());
             if (!_socat.HasExited) _socat.Kill();
             _socat.WaitForExit();
             if (Directory.Exists(_dir)) Directory.Delete(_dir, true);
@@ -159,16 +177,60 @@ public class DcSupplyTests
 
         await dc.TogglePowerAsync(true);
         Assert.Equal(1, supply.Registers[0x1B]);
-        await Poll.Until(() => ch.Status == "CC");
+        await Poll.Until(() => ch.Status == "OUTPUT");
         Assert.Equal((5.0, 0.5), (ch.ActualVoltage, ch.ActualCurrent));
 
         await dc.TogglePowerAsync(false);
         Assert.Equal(0, supply.Registers[0x1B]);
-        await Poll.Until(() => ch.Status == "CV" && ch.ActualVoltage == 0);
+        await Poll.Until(() => ch.Status == "STANDBY" && ch.ActualVoltage == 0);
 
         await dc.DisconnectAsync();
         Assert.False(dc.IsConnected);
         Assert.False(supply.Remote);
+    }
+
+    [Fact]
+    public async Task BrDc_ConnectWithNoAnswerFailsAndLeavesItDisconnected()
+    {
+        using var line = new SupplyLine(null);
+        var dc = new BrDcModbusService(line.PortPath);
+
+        await Assert.ThrowsAnyAsync<Exception>(() => dc.ConnectAsync());
+
+        Assert.False(dc.IsConnected);
+    }
+
+    [Fact]
+    public async Task BrDc_PowerOnTheSupplyDoesNotAnswerFailsAndLeavesPowerOff()
+    {
+        using var line = new SupplyLine(SupplyModel.BrDc);
+        var dc = new BrDcModbusService(line.PortPath, readIntervalMs: 20);
+        await dc.ConnectAsync();
+        line.SwitchOff();
+
+        await Assert.ThrowsAnyAsync<Exception>(() => dc.TogglePowerAsync(true));
+
+        Assert.False(dc.PowerOn);
+        await dc.DisconnectAsync();
+    }
+
+    [Fact]
+    public async Task BrDc_PollReadsTheOutputAgainAfterTheSupplyMissedRequests()
+    {
+        using var line = new SupplyLine(SupplyModel.BrDc);
+        var dc = new BrDcModbusService(line.PortPath, readIntervalMs: 20);
+        var ch = dc.Channels[0];
+        await dc.ConnectAsync();
+        line.SwitchOff();
+        await dc.SetVoltageAsync("DC1", 12); // unanswered: its read times out
+        line.SwitchOn();
+
+        await dc.SetChannelAsync("DC1", 12, 0.5);
+        Assert.Equal((12f, 0.5f), (line.Supply!.GetFloat(0x01), line.Supply.GetFloat(0x03)));
+        await dc.TogglePowerAsync(true);
+
+        await Poll.Until(() => ch.ActualVoltage == 5);
+        await dc.DisconnectAsync();
     }
 
     [Fact]

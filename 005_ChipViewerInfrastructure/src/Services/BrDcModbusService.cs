@@ -92,6 +92,11 @@ public class BrDcModbusService : IDcService, IDisposable
         catch (Exception ex)
         {
             Console.WriteLine($"[BrDcModbusService] Connect failed: {ex.Message}");
+            // The port is released, so a failed connect leaves nothing open and shows not connected.
+            _serialPort?.Close();
+            _serialPort?.Dispose();
+            _serialPort = null;
+            _isConnected = false;
             throw;
         }
     }
@@ -99,7 +104,8 @@ public class BrDcModbusService : IDcService, IDisposable
     public async Task DisconnectAsync(CancellationToken ct = default)
     {
         // Polling is cancelled first so its requests do not mix with the power-off and local-mode
-        // frames. An in-flight poll read may still be pending at this point.
+        // frames. An in-flight poll read still finishes, as the frames below wait for the serial
+        // lock.
         _readLoopCts?.Cancel();
 
         try
@@ -162,17 +168,17 @@ public class BrDcModbusService : IDcService, IDisposable
         );
     }
 
-    public Task TogglePowerAsync(bool on, CancellationToken ct = default)
+    public async Task TogglePowerAsync(bool on, CancellationToken ct = default)
     {
         if (!_isConnected)
-            return Task.CompletedTask;
-
-        // The local flag changes before the write, so PowerOn reports the requested state even
-        // when the device did not acknowledge it.
-        _powerOn = on;
+            return;
 
         ushort value = on ? (ushort)1 : (ushort)0;
-        return WriteSingleRegisterAsync(REG_OUTPUT_CONTROL, value, ct);
+        // The local flag changes only once the device acknowledges the write; otherwise the
+        // caller gets the failure and PowerOn keeps its old state.
+        if (!await WriteSingleRegisterAsync(REG_OUTPUT_CONTROL, value, ct))
+            throw new IOException($"Output {(on ? "on" : "off")} was not acknowledged");
+        _powerOn = on;
     }
 
     public async Task StartChannelAsync(string channelName, CancellationToken ct = default)
@@ -214,7 +220,10 @@ public class BrDcModbusService : IDcService, IDisposable
         await _serialLock.WaitAsync(ct);
         try
         {
-            _serialPort!.Write(frame, 0, frame.Length);
+            // Bytes left from a reply that came too late are dropped, so they are not taken as this
+            // request's reply.
+            _serialPort!.DiscardInBuffer();
+            _serialPort.Write(frame, 0, frame.Length);
 
             byte[] response = new byte[8];
             // A reply of eight bytes or more is taken as success. Its contents and CRC are not
@@ -239,7 +248,8 @@ public class BrDcModbusService : IDcService, IDisposable
         try
         {
             byte[] frame = BuildWriteSingleRegisterFrame(address, value);
-            _serialPort!.Write(frame, 0, frame.Length);
+            _serialPort!.DiscardInBuffer();
+            _serialPort.Write(frame, 0, frame.Length);
 
             byte[] response = new byte[8];
             int read = await ReadWithTimeoutAsync(response, 0, 8, 500, ct);
@@ -263,7 +273,8 @@ public class BrDcModbusService : IDcService, IDisposable
         try
         {
             byte[] frame = BuildWriteMultipleRegistersFrame(address, registerCount, values);
-            _serialPort!.Write(frame, 0, frame.Length);
+            _serialPort!.DiscardInBuffer();
+            _serialPort.Write(frame, 0, frame.Length);
 
             byte[] response = new byte[8];
             // A write-multiple reply is eight bytes: address, function, start register, register
@@ -293,21 +304,21 @@ public class BrDcModbusService : IDcService, IDisposable
                 }
 
                 // Reads six registers from 0x001D: voltage (2), current (2), output status (1) and
-                // mode (1). Index 5 equal to 1 means constant current; any other value is shown as
-                // CV.
+                // the remote/local mode switch (1). The status shown is the output status, index 4
+                // equal to 1 meaning the output is on.
                 ushort[]? values = await ReadRegistersAsync(REG_VOLTAGE_READ, 6, token);
                 if (values != null && values.Length >= 6)
                 {
                     float voltage = RegistersToFloat(values[0], values[1]);
                     float current = RegistersToFloat(values[2], values[3]);
-                    bool isCc = values[5] == 1;
+                    bool isOn = values[4] == 1;
 
                     // Updates only the first channel. The collection is built with exactly one
                     // entry.
                     var channel = Channels[0];
                     channel.ActualVoltage = voltage;
                     channel.ActualCurrent = current;
-                    channel.Status = isCc ? "CC" : "CV";
+                    channel.Status = isOn ? "OUTPUT" : "STANDBY";
                 }
             }
             catch (OperationCanceledException)
@@ -333,12 +344,14 @@ public class BrDcModbusService : IDcService, IDisposable
         try
         {
             byte[] frame = BuildReadRegistersFrame(address, count);
-            _serialPort!.Write(frame, 0, frame.Length);
+            _serialPort!.DiscardInBuffer();
+            _serialPort.Write(frame, 0, frame.Length);
 
             byte[] response = new byte[256];
-            // One read returns whatever bytes are buffered, so a reply split across reads can be
-            // short. A six-register reply needs 3 + 12 + 2 = 17 bytes.
-            int read = await ReadWithTimeoutAsync(response, 0, 256, 1000, ct);
+            // The read waits for the whole reply, even one that arrives split, and is not cut short
+            // by cancellation, so no part of the reply is left to meet the next request. A
+            // six-register reply needs 3 + 12 + 2 = 17 bytes.
+            int read = await ReadWithTimeoutAsync(response, 0, 5 + count * 2, 1000, CancellationToken.None);
 
             if (read < 5) return null;
 
@@ -473,35 +486,27 @@ public class BrDcModbusService : IDcService, IDisposable
 
     private async Task<int> ReadWithTimeoutAsync(byte[] buffer, int offset, int count, int timeoutMs, CancellationToken ct)
     {
-        var tcs = new TaskCompletionSource<int>();
-
-        // BeginRead completes on the first available bytes, not after count bytes. On timeout the
-        // read stays pending and can consume the next reply.
-        _serialPort!.BaseStream.BeginRead(buffer, offset, count, ar =>
-        {
-            try
-            {
-                int read = _serialPort.BaseStream.EndRead(ar);
-                tcs.TrySetResult(read);
-            }
-            catch (Exception ex)
-            {
-                tcs.TrySetException(ex);
-            }
-        }, null);
-
         using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         timeoutCts.CancelAfter(timeoutMs);
 
         try
         {
-            var result = await tcs.Task.WaitAsync(timeoutCts.Token);
-            return result;
+            // Takes only the bytes already buffered until count have arrived, so a reply split
+            // across reads is read whole and no read is left pending to consume a later reply.
+            int read = 0;
+            while (read < count)
+            {
+                int available = _serialPort!.BytesToRead;
+                if (available > 0)
+                    read += _serialPort.Read(buffer, offset + read, Math.Min(available, count - read));
+                else
+                    await Task.Delay(10, timeoutCts.Token);
+            }
+            return read;
         }
         catch (OperationCanceledException)
         {
-            // Cancellation through the caller's token is also reported as a timeout here. In the
-            // poll loop it is then caught as TimeoutException, not OperationCanceledException.
+            // Cancellation through the caller's token is also reported as a timeout here.
             throw new TimeoutException($"Read timeout after {timeoutMs}ms");
         }
     }
