@@ -76,14 +76,10 @@ namespace ChipViewer.Infrastructure.Services
                     // Each camera takes the capture index the scanner paired it with, so two
                     // cameras with indices {0, 1} become "Index 0" and "Index 1". A camera the
                     // scanner left unpaired, or whose index no longer opens, keeps -1.
-                    foreach (var kvp in videoIndices)
+                    if (videoIndices.TryGetValue(usb.VideoCaptureIndex, out var info))
                     {
-                        if (kvp.Key == usb.VideoCaptureIndex)
-                        {
-                            videoIndex = kvp.Key;
-                            videoInfo = kvp.Value;
-                            break;
-                        }
+                        videoIndex = usb.VideoCaptureIndex;
+                        videoInfo = info;
                     }
                 }
 
@@ -145,15 +141,11 @@ namespace ChipViewer.Infrastructure.Services
                 var videoInfo = string.Empty;
 
                 // As in ScanDevicesAsync, each camera takes the index the scanner paired it with,
-                // looked up in the index list read once before the loop.
-                foreach (var kvp in videoIndices)
+                // looked up in the index map read once before the loop.
+                if (videoIndices.TryGetValue(camera.VideoCaptureIndex, out var info))
                 {
-                    if (kvp.Key == camera.VideoCaptureIndex)
-                    {
-                        videoIndex = kvp.Key;
-                        videoInfo = kvp.Value;
-                        break;
-                    }
+                    videoIndex = camera.VideoCaptureIndex;
+                    videoInfo = info;
                 }
 
                 var extended = new UsbDeviceInfoExtended
