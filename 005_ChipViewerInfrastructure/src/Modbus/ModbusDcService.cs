@@ -468,23 +468,7 @@ namespace ChipViewer.Infrastructure.Modbus
                 _serialPort.DiscardInBuffer();
                 _serialPort.Write(request, 0, 8);
 
-                var response = new byte[1024];
-                int total = 0;
-                var sw = System.Diagnostics.Stopwatch.StartNew();
-                // 写响应通常固定 8 字节, 收到后直接退出, 缩短等待时间
-                while (sw.ElapsedMilliseconds < 500)
-                {
-                    if (_serialPort.BytesToRead > 0)
-                    {
-                        int read = _serialPort.Read(response, total, _serialPort.BytesToRead);
-                        total += read;
-                        // A 5-byte exception reply (0x86) ends the wait as well.
-                        if (total >= (response[1] == 0x86 ? 5 : 8)) break; // 完整响应, 立即退出
-                    }
-                    await Task.Delay(10, ct);
-                }
-                if (total < (response[1] == 0x86 ? 5 : 8)) throw new TimeoutException("Modbus 写寄存器超时");
-                var respBytes = response[..total];
+                var respBytes = await ReadWriteReplyAsync(0x06, ct) ?? throw new TimeoutException("Modbus 写寄存器超时");
                 // 0x86 is the exception form of function 06.
                 if (respBytes[1] == 0x86) throw new Exception($"Modbus 写异常: 异常码 {respBytes[2]}");
             }
@@ -520,36 +504,37 @@ namespace ChipViewer.Infrastructure.Modbus
                 _serialPort.DiscardInBuffer();
                 _serialPort.Write(request, 0, 13);
 
-                var response = new byte[1024];
-                int total = 0;
-                var sw = System.Diagnostics.Stopwatch.StartNew();
-                while (sw.ElapsedMilliseconds < 500)
-                {
-                    if (_serialPort.BytesToRead > 0)
-                    {
-                        int read = _serialPort.Read(response, total, _serialPort.BytesToRead);
-                        total += read;
-                        // A normal function-16 reply is 8 bytes. An exception reply (0x90) is only 5
-                        // bytes and ends the wait as well.
-                        if (total >= (response[1] == 0x90 ? 5 : 8)) break;
-                    }
-                    await Task.Delay(10, ct);
-                }
-            
-                if (total >= (response[1] == 0x90 ? 5 : 8))
-                {
-                    var respBytes = response[..total];
-                    Console.WriteLine($"[ModbusDC] 收到响应: {BitConverter.ToString(respBytes)}");
-                    if (respBytes[1] == 0x90) 
-                        throw new Exception($"Modbus 写异常: 异常码 {respBytes[2]}");
-                    Console.WriteLine($"[ModbusDC] 写入成功: 寄存器 0x{address:X4}");
-                }
-                else
-                {
-                    throw new TimeoutException($"Modbus 写寄存器超时 (0x{address:X4})");
-                }
+                var respBytes = await ReadWriteReplyAsync(0x10, ct) ?? throw new TimeoutException($"Modbus 写寄存器超时 (0x{address:X4})");
+                Console.WriteLine($"[ModbusDC] 收到响应: {BitConverter.ToString(respBytes)}");
+                if (respBytes[1] == 0x90) 
+                    throw new Exception($"Modbus 写异常: 异常码 {respBytes[2]}");
+                Console.WriteLine($"[ModbusDC] 写入成功: 寄存器 0x{address:X4}");
             }
             finally { _commandLock.Release(); }
+        }
+
+        /// <summary>
+        /// Waits up to 500 ms for the reply to a write of the given function: 8 bytes, or 5 for an
+        /// exception reply, whose function code has 0x80 set (0x86 for 06, 0x90 for 16). Returns
+        /// the bytes received, or null when the reply is not complete in time.
+        /// </summary>
+        private async Task<byte[]?> ReadWriteReplyAsync(int functionCode, CancellationToken ct)
+        {
+            var response = new byte[1024];
+            int total = 0;
+            var sw = System.Diagnostics.Stopwatch.StartNew();
+            // 写响应通常固定 8 字节, 收到后直接退出, 缩短等待时间
+            while (sw.ElapsedMilliseconds < 500)
+            {
+                if (_serialPort!.BytesToRead > 0)
+                {
+                    int read = _serialPort.Read(response, total, _serialPort.BytesToRead);
+                    total += read;
+                    if (total >= (response[1] == (functionCode | 0x80) ? 5 : 8)) return response[..total]; // 完整响应, 立即退出
+                }
+                await Task.Delay(10, ct);
+            }
+            return null;
         }
 
         /// <summary>
