@@ -13,6 +13,5 @@ public class ChartDataPoint
     public DateTime Time { get; set; }
     public double Value { get; set; }
 
-    // 可选：添加辅助属性
     public string TimeString => Time.ToString("HH:mm");
 }
