@@ -54,10 +54,10 @@ namespace ChipViewer.Infrastructure.Mock
             }
 
             var rnd = new Random();
-            // isTimeout is true 99% of the time, and true is the successful-ping branch. Ping
-            // changes no status here; the caller (HeartbeatMonitor) records the result.
-            bool isTimeout = rnd.Next(100) < 99;
-            if (isTimeout)
+            // The simulated device answers 99% of the time. Ping changes no status here; the
+            // caller (HeartbeatMonitor) records the result.
+            bool answered = rnd.Next(100) < 99;
+            if (answered)
             {
                 _lastPingTime = DateTime.Now;
                 return true;

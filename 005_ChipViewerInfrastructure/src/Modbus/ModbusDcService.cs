@@ -318,15 +318,13 @@ namespace ChipViewer.Infrastructure.Modbus
                 // Reads the measured output, a two-register float, high word first. For example,
                 // 41 40 00 00 decodes as 12.0.
                 var vBytes = await ReadRegistersAsync(REG_V_OUT, 2, 0x03, ct);
-                var vCopy = (byte[])vBytes.Clone();
-                if (BitConverter.IsLittleEndian) Array.Reverse(vCopy);
-                v = BitConverter.ToSingle(vCopy, 0);
+                if (BitConverter.IsLittleEndian) Array.Reverse(vBytes);
+                v = BitConverter.ToSingle(vBytes, 0);
                 Console.WriteLine($"[ModbusDC] 电压曲线: {v:F2}V (从输出寄存器 0x{REG_V_OUT:X4} 读取)");
 
                 var aBytes = await ReadRegistersAsync(REG_A_OUT, 2, 0x03, ct);
-                var aCopy = (byte[])aBytes.Clone();
-                if (BitConverter.IsLittleEndian) Array.Reverse(aCopy);
-                a = BitConverter.ToSingle(aCopy, 0);
+                if (BitConverter.IsLittleEndian) Array.Reverse(aBytes);
+                a = BitConverter.ToSingle(aBytes, 0);
                 Console.WriteLine($"[ModbusDC] 电流曲线: {a:F2}A (从输出寄存器 0x{REG_A_OUT:X4} 读取)");
 
                 // 读取CV/CC模式
@@ -334,8 +332,7 @@ namespace ChipViewer.Infrastructure.Modbus
                 {
                     // The mode is read from REG_CVCC. A value of 1 is taken as CC and anything else
                     // as CV.
-                    var cvTask = ReadRegisterAsync(REG_CVCC, 0x03, ct);
-                    var cvcc = await cvTask;
+                    var cvcc = await ReadRegisterAsync(REG_CVCC, 0x03, ct);
                     mode = cvcc == 0x0001 ? "CC" : "CV";
                 }
                 catch

@@ -139,9 +139,9 @@ public class BrDcModbusService : IDcService, IDisposable
         // The cached setpoint is updated before the write and is kept even if the device rejects
         // it, because the write result is discarded.
         channel.Voltage = voltage;
-        ushort[] hexValues = FloatToRegisters((float)voltage);
+        ushort[] registers = FloatToRegisters((float)voltage);
         // The write's bool result is dropped, so the caller only sees completion, never success.
-        return WriteRegistersAsync(REG_VOLTAGE_SET, 2, hexValues, ct);
+        return WriteRegistersAsync(REG_VOLTAGE_SET, 2, registers, ct);
     }
 
     public Task SetCurrentAsync(string channelName, double current, CancellationToken ct = default)
@@ -154,8 +154,8 @@ public class BrDcModbusService : IDcService, IDisposable
             return Task.CompletedTask;
 
         channel.Current = current;
-        ushort[] hexValues = FloatToRegisters((float)current);
-        return WriteRegistersAsync(REG_CURRENT_SET, 2, hexValues, ct);
+        ushort[] registers = FloatToRegisters((float)current);
+        return WriteRegistersAsync(REG_CURRENT_SET, 2, registers, ct);
     }
 
     public Task SetChannelAsync(string channelName, double voltage, double currentLimit, CancellationToken ct = default)
@@ -212,9 +212,8 @@ public class BrDcModbusService : IDcService, IDisposable
     private async Task SetRemoteModeAsync(bool remote, CancellationToken ct = default)
     {
         ushort value = remote ? (ushort)1 : (ushort)0;
-        ushort addr = REG_MODE_SWITCH;
 
-        byte[] frame = BuildWriteSingleRegisterFrame(addr, value);
+        byte[] frame = BuildWriteSingleRegisterFrame(REG_MODE_SWITCH, value);
         Console.WriteLine($"[BrDcModbusService] Setting mode: {(remote ? "remote" : "local")}, sending: {BitConverter.ToString(frame)}");
 
         await _serialLock.WaitAsync(ct);
@@ -256,8 +255,7 @@ public class BrDcModbusService : IDcService, IDisposable
 
             // Only the slave address and function code are compared. A Modbus exception reply sets
             // the high bit of the function code, so it fails this check. The CRC is not verified.
-            bool success = read >= 8 && frame[0] == response[0] && frame[1] == response[1];
-            return success;
+            return read >= 8 && frame[0] == response[0] && frame[1] == response[1];
         }
         catch (Exception ex)
         {
@@ -281,8 +279,7 @@ public class BrDcModbusService : IDcService, IDisposable
             // count and CRC.
             int read = await ReadWithTimeoutAsync(response, 0, 8, 500, ct);
 
-            bool success = read >= 8 && frame[0] == response[0] && frame[1] == response[1];
-            return success;
+            return read >= 8 && frame[0] == response[0] && frame[1] == response[1];
         }
         catch (Exception ex)
         {

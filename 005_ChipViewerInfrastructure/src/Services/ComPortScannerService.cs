@@ -145,13 +145,13 @@ public class ComPortScannerService
             using var key = baseKey?.OpenSubKey(@"HARDWARE\DEVICEMAP\SERIALCOMM");
             if (key != null)
             {
-                foreach (var value in key.GetValueNames())
+                foreach (var valueName in key.GetValueNames())
                 {
-                    var valueName = key.GetValue(value)?.ToString();
-                    if (valueName == portName)
+                    var mappedPort = key.GetValue(valueName)?.ToString();
+                    if (mappedPort == portName)
                     {
-                        detail.DeviceId = value;
-                        ExtractDeviceInfoFromPath(value, detail);
+                        detail.DeviceId = valueName;
+                        ExtractDeviceInfoFromPath(valueName, detail);
                         break;
                     }
                 }
