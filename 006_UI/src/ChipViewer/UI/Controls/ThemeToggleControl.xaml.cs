@@ -19,11 +19,11 @@ namespace ChipViewer.UI.Controls
 
         private void OnToggleLanguage_Click(object sender, System.Windows.RoutedEventArgs e)
         {
-            var js = LanguageService.Instance;
+            var language = LanguageService.Instance;
             // Any culture other than zh-CN switches to zh-CN, so the control only alternates
             // between the two supported languages.
-            js.CurrentCulture = js.CurrentCulture == "zh-CN" ? "en-US" : "zh-CN";
-            System.Console.WriteLine($"[ThemeToggle] Language switched to: {js.CurrentCulture}");
+            language.CurrentCulture = language.CurrentCulture == "zh-CN" ? "en-US" : "zh-CN";
+            System.Console.WriteLine($"[ThemeToggle] Language switched to: {language.CurrentCulture}");
         }
     }
 }

@@ -128,18 +128,18 @@ namespace ChipViewer.UI.Locale
                 if (themeDict == null)
                 {
                     // Last resort: loose Themes\<key>.xaml next to the executable.
-                    var baseDir = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Themes", $"{themeKey}.xaml");
-                    if (System.IO.File.Exists(baseDir))
+                    var themePath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Themes", $"{themeKey}.xaml");
+                    if (System.IO.File.Exists(themePath))
                     {
                         // The stream is disposed once the dictionary is read, so the file is not
                         // left locked.
-                        using var themeFile = new System.IO.FileStream(baseDir, System.IO.FileMode.Open);
+                        using var themeFile = new System.IO.FileStream(themePath, System.IO.FileMode.Open);
                         themeDict = (ResourceDictionary)System.Windows.Markup.XamlReader.Load(themeFile);
-                        System.Console.WriteLine($"[ThemeService] Loaded from file: {baseDir}");
+                        System.Console.WriteLine($"[ThemeService] Loaded from file: {themePath}");
                     }
                     else
                     {
-                        System.Console.WriteLine($"[ThemeService] WARNING: Could not find theme file at: {baseDir}");
+                        System.Console.WriteLine($"[ThemeService] WARNING: Could not find theme file at: {themePath}");
                     }
                 }
 

@@ -153,8 +153,8 @@ public class ImageProcessingPipeline : INotifyPropertyChanged
             {
                 Console.WriteLine($"[ImagePipeline] Using cached brightfield: Channels={_brightfieldBackground.Channels()}, Depth={_brightfieldBackground.Type()}");
                 Mat brightfieldPreview;
-                int cCh = _brightfieldBackground.Channels();
-                if (cCh == 1)
+                int channels = _brightfieldBackground.Channels();
+                if (channels == 1)
                 {
                     // 灰度 → 转 8-bit → 转 3 通道
                     var grayBf = new Mat();
@@ -167,7 +167,7 @@ public class ImageProcessingPipeline : INotifyPropertyChanged
                     Cv2.CvtColor(grayBf, brightfieldPreview, ColorConversionCodes.GRAY2BGR);
                     grayBf.Dispose();
                 }
-                else if (cCh == 4)
+                else if (channels == 4)
                 {
                     brightfieldPreview = new Mat();
                     Cv2.CvtColor(_brightfieldBackground, brightfieldPreview, ColorConversionCodes.BGRA2BGR);
@@ -200,17 +200,16 @@ public class ImageProcessingPipeline : INotifyPropertyChanged
             {
                 // Must equal gridStep in GenerateCadView or the snapped marks drift off the drawn
                 // cells.
-                const int cs = 64;
+                const int gridStep = 64;
                 for (int i = 0; i < Hotspots.Length; i++)
                 {
                     int hx = Hotspots[i].x;
                     int hy = Hotspots[i].y;
-                    int ha = Hotspots[i].area;
                     // Snaps the hotspot centre to the middle of its 64px grid cell, e.g. x=150
                     // gives 150/64*64+32 = 160, so marks land in cells rather than on exact
                     // pixels.
-                    int ccx = hx / cs * cs + cs / 2;
-                    int ccy = hy / cs * cs + cs / 2;
+                    int ccx = hx / gridStep * gridStep + gridStep / 2;
+                    int ccy = hy / gridStep * gridStep + gridStep / 2;
 
                     // 主热点大圆用白色，辅助热点小圆用红色
                     var dotColor = i == 0 ? Scalar.All(255) : new Scalar(0, 0, 255);
