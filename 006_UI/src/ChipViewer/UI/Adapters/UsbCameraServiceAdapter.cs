@@ -46,34 +46,17 @@ namespace ChipViewer.UI.Adapters
         public ChipViewer.Core.Models.CameraState State => _inner.State;
 
         // ① 帧1（灰阶图）
-        public WriteableBitmap LatestFrame
-        {
-            get => _pipeline.View1Gray;
-            // The setter is empty because the pipeline owns the bitmap; the value is read from it
-            // on every get.
-            private set { }
-        }
+        // The pipeline owns the bitmaps; each is read from it on every get.
+        public WriteableBitmap LatestFrame => _pipeline.View1Gray;
 
         // ② 帧2（伪彩图）
-        public WriteableBitmap View2Pseudocolor
-        {
-            get => _pipeline.View2Pseudocolor;
-            private set { }
-        }
+        public WriteableBitmap View2Pseudocolor => _pipeline.View2Pseudocolor;
 
         // ③ 帧3（叠加图）
-        public WriteableBitmap View3Overlay
-        {
-            get => _pipeline.View3Overlay;
-            private set { }
-        }
+        public WriteableBitmap View3Overlay => _pipeline.View3Overlay;
 
         // ④ 帧4（CAD图）
-        public WriteableBitmap View4Cad
-        {
-            get => _pipeline.View4Cad;
-            private set { }
-        }
+        public WriteableBitmap View4Cad => _pipeline.View4Cad;
 
         // 热斑坐标
         public int HotspotX => _pipeline.HotspotX;

@@ -275,15 +275,10 @@ namespace ChipViewer.UI.Services
                 }
             }
             
-            fixed (byte* srcPtr = bytes)
+            var destPtr2 = mat.Data.ToPointer();
+            for (int i = 0; i < bytes.Length; i++)
             {
-                Marshal.Copy(new IntPtr(srcPtr), bytes, 0, bytes.Length);
-                
-                var destPtr2 = mat.Data.ToPointer();
-                for (int i = 0; i < bytes.Length; i++)
-                {
-                    ((byte*)destPtr2)[i] = bytes[i];
-                }
+                ((byte*)destPtr2)[i] = bytes[i];
             }
             
             return mat;

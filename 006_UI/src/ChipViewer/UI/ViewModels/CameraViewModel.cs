@@ -273,12 +273,9 @@ public partial class CameraViewModel : ObservableObject
             Console.WriteLine($"[CameraViewModel.Connect] 连接成功");
             
             // 如果是 CRED2 相机，立即更新属性
-            var service = ActiveCameraService;
-            CredCameraService? credService = service as CredCameraService;
-            
             // Only the real CRED2 service is refreshed after connecting. The mock's values are
             // refreshed when it is selected.
-            if (credService != null)
+            if (ActiveCameraService is CredCameraService)
             {
                 UpdateCred2Properties();
             }

@@ -416,9 +416,6 @@ public partial class DeviceManagerViewModel : ObservableObject
                     if (!IsLocalNetwork(ip))
                         continue;
 
-                    var subnets = properties.GetIPv4Properties();
-                    var gatewayAddresses = properties.GatewayAddresses.Select(g => g.Address.ToString()).FirstOrDefault();
-
                     var device = new DeviceInfo
                     {
                         DeviceName = $"IP相机 ({iface.Name})",

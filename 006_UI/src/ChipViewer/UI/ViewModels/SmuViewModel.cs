@@ -72,8 +72,7 @@ public partial class SmuViewModel : ObservableObject
     public async Task SetMode(string? mode)
     {
         // A null command parameter re-applies the service's current mode.
-        string m = mode ?? _smuService.Mode;
-        await _smuService.SetModeAsync(m);
+        await _smuService.SetModeAsync(mode ?? _smuService.Mode);
     }
 
     [RelayCommand]
