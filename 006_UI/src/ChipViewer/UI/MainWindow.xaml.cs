@@ -10,8 +10,8 @@ public partial class MainWindow : Window
     public MainViewModel ViewModel { get; }
 
     private readonly System.Windows.Threading.DispatcherTimer _chartTimer;
-    private readonly List<ChipViewer.Core.Models.ChartDataPoint> _voltageHistory = new();
-    private readonly List<ChipViewer.Core.Models.ChartDataPoint> _currentHistory = new();
+    private readonly List<ChartDataPoint> _voltageHistory = new();
+    private readonly List<ChartDataPoint> _currentHistory = new();
     /// <summary>
     /// At one sample per 6 s, 300 points hold 30 minutes (300 × 6 = 1800 s). Only the last 10
     /// minutes, about 100 points, fall inside the chart.

@@ -15,7 +15,7 @@ namespace ChipViewer.UI.Adapters
     /// MockCameraService 适配器
     /// 实现统一接口 ICameraServiceEx，并通过 INotifyPropertyChanged 通知 GUI 更新
     /// </summary>
-    public class MockCameraServiceAdapter : ChipViewer.UI.Services.ICameraServiceEx, INotifyPropertyChanged
+    public class MockCameraServiceAdapter : ICameraServiceEx, INotifyPropertyChanged
     {
         private readonly MockCameraService _inner;
         private WriteableBitmap _latestFrame;

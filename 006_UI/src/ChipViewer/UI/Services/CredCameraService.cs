@@ -37,7 +37,7 @@ namespace ChipViewer.UI.Services
         private bool _antiBloomingEnabled;
         private bool _badPixelEnabled;
 
-        private ChipViewer.Core.Models.CameraState _state;
+        private CameraState _state;
         private ImageProcessingPipeline _pipeline;
 
         public DeviceType DeviceType => DeviceType.Camera;
@@ -57,7 +57,7 @@ namespace ChipViewer.UI.Services
         private CancellationTokenSource? _grabLoopCts;
         private Task? _grabLoopTask;
 
-        public ChipViewer.Core.Models.CameraState State
+        public CameraState State
         {
             get => _state;
             set { _state = value; OnPropertyChanged(nameof(State)); }
@@ -79,7 +79,7 @@ namespace ChipViewer.UI.Services
 
         public CredCameraService()
         {
-            _state = new ChipViewer.Core.Models.CameraState();
+            _state = new CameraState();
             _pipeline = new ImageProcessingPipeline();
         }
 

@@ -80,7 +80,7 @@ public partial class SmuViewModel : ObservableObject
     {
         // Start and Refresh do nothing until a connect has succeeded here; Stop has no such guard.
         if (!IsConnected) return;
-        await _smuService.StartAsync(System.Threading.CancellationToken.None);
+        await _smuService.StartAsync(CancellationToken.None);
     }
 
     [RelayCommand]
