@@ -21,10 +21,9 @@ namespace ChipViewer.UI.Converters
         /// </summary>
         public override object ProvideValue(IServiceProvider serviceProvider)
         {
-            var resourceDict = Application.Current.Resources as ResourceDictionary;
+            var resourceDict = Application.Current.Resources;
             
-            var result = resourceDict?[Key];
-            return result!;
+            return resourceDict?[Key]!;
         }
     }
 }

@@ -57,16 +57,16 @@ namespace ChipViewer.UI.Locale
                     {
                         // Assumes the colour dictionary is the first merged dictionary; reordering
                         // the app resources would overwrite a different dictionary.
-                        var darkDict = Application.Current.Resources
+                        var themeDict = Application.Current.Resources
                             .MergedDictionaries[0];
                         
                         if (settings.IsDarkMode)
                         {
-                            darkDict.Source = new Uri("Themes/Colors.Dark.xaml", UriKind.Relative);
+                            themeDict.Source = new Uri("Themes/Colors.Dark.xaml", UriKind.Relative);
                         }
                         else
                         {
-                            darkDict.Source = new Uri("Themes/Colors.Light.xaml", UriKind.Relative);
+                            themeDict.Source = new Uri("Themes/Colors.Light.xaml", UriKind.Relative);
                         }
                     }
                 }

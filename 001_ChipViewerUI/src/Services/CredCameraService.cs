@@ -32,7 +32,7 @@ public class CredCameraService : ICameraServiceEx, ICameraService, System.Compon
     /// Buffer that the native name call fills; its 256 capacity bounds how much text the call can
     /// write.
     /// </summary>
-    private readonly System.Text.StringBuilder _name = new System.Text.StringBuilder(256);
+    private readonly System.Text.StringBuilder _cameraNameBuffer = new System.Text.StringBuilder(256);
     #region P/Invoke 声明
 
     /// <summary>
@@ -47,7 +47,7 @@ public class CredCameraService : ICameraServiceEx, ICameraService, System.Compon
 
     #endregion
 
-    // ==================== ICameraService 扩展实现（新增）====================
+    // ==================== ICameraService 扩展实现 ====================
 
     public ChipViewer.Core.Enums.DeviceType DeviceType => ChipViewer.Core.Enums.DeviceType.Camera;
 
@@ -119,8 +119,8 @@ public class CredCameraService : ICameraServiceEx, ICameraService, System.Compon
     {
         _deviceHandle = await CredCam.InitializeAsync();
         // The return code of the name call is not checked.
-        GetCameraName(CurrentSession, _name);
-        _cameraName = _name.ToString();
+        GetCameraName(CurrentSession, _cameraNameBuffer);
+        _cameraName = _cameraNameBuffer.ToString();
         State = CameraState.LiveIdle;
         _isInitialized = true;
     }
