@@ -63,17 +63,17 @@ public class ModbusDcService : IDcService
         await Task.CompletedTask;
     }
 
-    public async Task TogglePowerAsync(bool @on, CancellationToken ct = default)
+    public async Task TogglePowerAsync(bool on, CancellationToken ct = default)
     {
         // Repeated requests for the current state send nothing. The flag is set before the frame
         // goes out, so if the send fails or is cancelled the flag still reads the new state.
-        if (PowerOn == @on) return;
-        PowerOn = @on;
+        if (PowerOn == on) return;
+        PowerOn = on;
         await _commandLock.WaitAsync(ct);
         try
         {
             // 通道控制：开 Cmd='E'(0x45)，关 Cmd='F'(0x46)
-            var payload = new byte[] { (byte)(@on ? 0x45 : 0x46), 0x00, 0x02 };
+            var payload = new byte[] { (byte)(on ? 0x45 : 0x46), 0x00, 0x02 };
             // Toggle frames use the isXmodem variant, like the execute frame; setpoint frames use
             // the default.
             var frame = _transport.BuildMasterFrame(payload, isXmodem: true);

@@ -99,14 +99,14 @@ public class ComPortScannerService
         {
             // The order decides the result: 9600 is tried first, so a device that answers there is
             // reported as the BR supply.
-            var candidates = new List<(int BaudRate, bool IsSmu)>
+            var candidates = new List<(int BaudRate, bool IsBrDc)>
             {
                 (9600, true),   // BR DC Power Supply → Test SMU address first
                 (57600, false), // Saturn SMU → Test DC address
                 (115200, false) // Fallback
             };
 
-            foreach (var (baudRate, tryAsSmu) in candidates)
+            foreach (var (baudRate, tryAsBrDc) in candidates)
             {
                 try
                 {
@@ -123,7 +123,7 @@ public class ComPortScannerService
                     // wrapper allows.
                     Thread.Sleep(200);
 
-                    if (tryAsSmu)
+                    if (tryAsBrDc)
                     {
                         // BR N-14: On/Off/Auto command registers at 0x0001/0x0002/0x0003, read model register [0x0100]
                         try

@@ -10,7 +10,7 @@ using ChipViewer.Core.Services;
 namespace ChipViewer.Infrastructure.Services;
 
 /// <summary>
-/// USB camera service implementation (P15 restructured).
+/// USB camera service implementation.
 /// Background capture thread + latest Mat zero-copy exposure.
 /// </summary>
 public partial class UsbCameraService : ICameraService, IDisposable
@@ -29,7 +29,7 @@ public partial class UsbCameraService : ICameraService, IDisposable
     private bool _backgroundCaptureActive;
     private bool _disposed;
 
-    // --- P15: Latest frame cache (shared with render thread) ---
+    // --- Latest frame cache (shared with render thread) ---
     private readonly SemaphoreSlim _frameLock = new(1, 1);
     private Mat? _latestMatFrame;
 
@@ -244,8 +244,8 @@ public partial class UsbCameraService : ICameraService, IDisposable
                 var height = (int)cap.Get(VideoCaptureProperties.FrameHeight);
 
                 // Use existing device enumeration (always has real detection values)
-                using var desktop = new UsbScannerService();
-                var cameraIndices = desktop.DetectVideoCaptureIndices();
+                using var scanner = new UsbScannerService();
+                var cameraIndices = scanner.DetectVideoCaptureIndices();
                 var deviceName = cameraIndices.TryGetValue(i, out var name) ? $"{name} ({width}x{height})" : $"Camera {i} ({width}x{height})";
                 result[i] = deviceName;
             }

@@ -81,7 +81,6 @@ public class UsbScannerService : IDisposable
 
             var deviceName = item["Name"]?.ToString() ?? item["Caption"]?.ToString() ?? "";
             var description = item["Description"]?.ToString() ?? "";
-            var classGuid = item["ClassGuid"]?.ToString() ?? "";
             var deviceInterface = item["PNPDeviceID"]?.ToString() ?? "";
             var connectionStatus = item["Status"]?.ToString() ?? "Unknown";
 
