@@ -46,7 +46,7 @@ public partial class CameraViewModel : ObservableObject
     private CameraItem? _selectedCamera;
     #endregion
 
-    #region 原有属性
+    #region 属性
     [ObservableProperty]
     private bool _isConnected = false;
 
